@@ -1,0 +1,11 @@
+/*
+ * Lists the theme choices: follow the system, light or dark.
+ */
+namespace RadioEncoder.Core.Data;
+
+public enum AppThemeMode
+{
+    System,
+    Light,
+    Dark,
+}
