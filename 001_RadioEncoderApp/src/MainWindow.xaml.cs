@@ -2,7 +2,8 @@
  * Code-behind for the broadcast deck: it turns clicks into calls on the engine, settings, scenes,
  * library and session held by the AppContainer, and repaints the deck from that state on a timer.
  * Three DispatcherTimers on the UI thread drive it: every 200 ms Poll asks the engine to refresh
- * and then redraws the status bar, menu and every deck card; every 40 ms the meters are polled;
+ * and then redraws the status bar, menu and every deck card, keeps the display awake while the
+ * engine wants it and shows the engine's one-shot notices; every 40 ms the meters are polled;
  * every 15 s the listener count is fetched. Handlers mostly write to the model and leave the
  * visible result to the next poll. The scene, voice preset and delay chip panels and the two
  * dead-air combos are built in code and rebuilt from container PropertyChanged events, with guard
@@ -223,6 +224,7 @@ public partial class MainWindow : Window
         _meterTimer.Stop();
         _listenersTimer.Stop();
         _tour.Stop();
+        if (_keepingAwake) SetThreadExecutionState(EsContinuous);
         _container.Session.PropertyChanged -= OnSessionChanged;
         _container.Settings.PropertyChanged -= OnSettingsChanged;
         _container.Scenes.PropertyChanged -= OnScenesChanged;
@@ -522,7 +524,54 @@ public partial class MainWindow : Window
         UpdateStatusBar(engine);
         UpdateMenuChecks(engine);
         UpdateDeckVisuals(engine);
+        UpdateKeepAwake(engine);
+        ShowEngineNotices(engine);
     }
+
+    // ── Keep-awake and engine notices ────────────────────────────────
+
+    [System.Runtime.InteropServices.DllImport("kernel32.dll")]
+    private static extern uint SetThreadExecutionState(uint esFlags);
+
+    private const uint EsContinuous = 0x80000000;
+    private const uint EsSystemRequired = 0x00000001;
+    private const uint EsDisplayRequired = 0x00000002;
+
+    // Whether this (UI) thread currently holds a keep-awake request.
+    private bool _keepingAwake;
+
+    /// <summary>
+    /// Holds the display and system awake while the engine wants it and releases the request when
+    /// it no longer does. With ES_CONTINUOUS the state stays on the calling thread until changed, so
+    /// Windows is only told on a change.
+    /// </summary>
+    private void UpdateKeepAwake(Engine engine)
+    {
+        var wanted = engine.WantsKeepAwake;
+        if (wanted == _keepingAwake) return;
+        _keepingAwake = wanted;
+        SetThreadExecutionState(wanted ? EsContinuous | EsDisplayRequired | EsSystemRequired : EsContinuous);
+    }
+
+    /// <summary>
+    /// The engine's one-shot notices (low battery on air, a followed audio-device change) go to
+    /// the notice banner, which stays until dismissed or replaced by the next notice.
+    /// </summary>
+    private void ShowEngineNotices(Engine engine)
+    {
+        if (engine.ConsumeBatteryWarning())
+            ShowNotice(string.Format(Loc["Deck_Notice_BatteryLow"], engine.BatteryLevel));
+        if (engine.ConsumeAudioRouteChangeNotice())
+            ShowNotice(Loc["Deck_Notice_AudioRouteChanged"]);
+    }
+
+    private void ShowNotice(string text)
+    {
+        NoticeText.Text = text;
+        NoticeBanner.Visibility = Visibility.Visible;
+    }
+
+    private void NoticeDismiss_Click(object sender, RoutedEventArgs e) => NoticeBanner.Visibility = Visibility.Collapsed;
 
     /// <summary>
     /// Runs on the UI thread, and its awaits resume there, so the fields it sets are read by the
