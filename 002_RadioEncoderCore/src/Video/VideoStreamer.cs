@@ -340,7 +340,7 @@ public sealed class VideoStreamer : IDisposable
 
             // Ask the driver for the chosen capture format, size and frame rate rather than
             // leaving it to negotiate its own.
-            if (mode?.Codec is { } pixfmt) a.AddRange(["-vcodec", pixfmt]);
+            if (mode?.Codec is { } pixfmt) a.AddRange([mode.IsPixelFormat ? "-pixel_format" : "-vcodec", pixfmt]);
 
             // The size and rate are the probed mode's own, not the output size, which the scale
             // filter applies later.
