@@ -32,7 +32,7 @@ public sealed class VideoStreamTarget
     public required string Url { get; init; }
     /// <summary>
     /// Start refuses a blank key on any target, and MaskKeys replaces each non-empty key with
-    /// asterisks wherever it appears in logged arguments.
+    /// asterisks wherever it appears in logged arguments and FFmpeg output.
     /// </summary>
     public required string StreamKey { get; init; }
 
@@ -541,7 +541,7 @@ public sealed class VideoStreamer : IDisposable
                 }
 
                 // lastLine is kept as a fallback reason for when no line looks like an error.
-                Log(line);
+                Log(line = MaskKeys(line, cfg));
                 lastLine = line;
                 if (LooksLikeError(line)) lastErrorLine = line;
             }
@@ -686,7 +686,8 @@ public sealed class VideoStreamer : IDisposable
         : "the RTMP server";
 
     /// <summary>
-    /// The command line goes into the log, so the stream keys are masked out of it.
+    /// The command line and FFmpeg's output (which echoes the URLs) go into the log, so the stream
+    /// keys are masked out of them.
     /// </summary>
     private static string MaskKeys(string arg, VideoStreamStartConfig cfg) =>
         cfg.Targets.Aggregate(arg, (s, t) => string.IsNullOrEmpty(t.StreamKey) ? s : s.Replace(t.StreamKey, "***"));

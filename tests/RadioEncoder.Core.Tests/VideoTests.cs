@@ -1,0 +1,233 @@
+/*
+ * The video stream through real FFmpeg: a banner with program audio to a local RTMP receiver, a
+ * target that refuses, Start's checks, two targets through the tee muxer, and the camera helpers
+ * through the camera stand-in (stubs/ffmpeg).
+ */
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using RadioEncoder.Core.Audio;
+using RadioEncoder.Core.Data;
+using RadioEncoder.Core.Streaming;
+using RadioEncoder.Core.Video;
+
+namespace RadioEncoder.Core.Tests;
+
+public class VideoTests
+{
+    private const string StandInCamera = "Stand-in Camera (FFmpeg testsrc)";
+
+    [Fact]
+    public void Banner_and_program_audio_reach_an_rtmp_receiver_then_Stop_returns_to_idle()
+    {
+        using var receiver = new Receiver("key");
+        using var audio = new ProgramAudio();
+        using var streamer = new VideoStreamer(audio.Ring, 44100, 2);
+        Assert.Null(streamer.Start(Banner(receiver.Target)));
+
+        Until(() => streamer.State == StreamState.Live, 90);
+        Assert.NotNull(streamer.LiveSinceUtc);
+        Until(() => receiver.Got("Video: h264") && receiver.Got("Audio: aac"), 60);
+
+        streamer.Stop();
+        Assert.Equal(StreamState.Idle, streamer.State);
+        Assert.Null(streamer.LiveSinceUtc);
+    }
+
+    [Fact]
+    public void A_refusing_target_is_retried_then_fails_with_a_readable_error()
+    {
+        using var audio = new ProgramAudio();
+        using var streamer = new VideoStreamer(audio.Ring, 44100, 2);
+        var gaveUp = 0;
+        streamer.GaveUp = () => Interlocked.Increment(ref gaveUp);
+        // Nothing listens on a port just released, so each connection is refused.
+        var target = new VideoStreamTarget { Url = $"rtmp://127.0.0.1:{FreePort()}/live", StreamKey = "key" };
+        Assert.Null(streamer.Start(Banner(target)));
+
+        Until(() => streamer.State == StreamState.Reconnecting, 60);
+        Assert.Equal(1, streamer.Reconnects);
+        Until(() => streamer.State == StreamState.Failed, 90);
+        Assert.Equal(3, streamer.Reconnects);
+        Assert.StartsWith("Couldn't connect to the RTMP server.", streamer.Error);
+        Until(() => gaveUp == 1, 10);
+    }
+
+    [Fact]
+    public void Start_refuses_without_key_camera_banner_or_ffmpeg()
+    {
+        using var streamer = new VideoStreamer(new FloatRingBuffer(2, 44100), 44100, 2);
+        var target = new VideoStreamTarget { Url = "rtmp://127.0.0.1/live", StreamKey = "key" };
+        VideoStreamStartConfig Config(VideoSourceKind source, string key = "key", string banner = "") => new()
+        {
+            Source = source, BannerPath = banner, Width = 1280, Height = 720, VideoKbps = 2500,
+            Targets = [new VideoStreamTarget { Url = target.Url, StreamKey = key }],
+        };
+
+        Assert.Equal("Enter a stream key first.", streamer.Start(Config(VideoSourceKind.Banner, key: " ")));
+        Assert.Equal("Choose a camera first.", streamer.Start(Config(VideoSourceKind.Camera)));
+        Assert.Equal("Choose a banner image first.",
+            streamer.Start(Config(VideoSourceKind.Banner, banner: Path.Combine(TestData.NewDir(), "none.png"))));
+
+        var banner = Banner(target);
+        var path = Environment.GetEnvironmentVariable("PATH");
+        string? error;
+        try
+        {
+            Environment.SetEnvironmentVariable("PATH", TestData.NewDir());
+            error = streamer.Start(banner);
+        }
+        finally { Environment.SetEnvironmentVariable("PATH", path); }
+        Assert.StartsWith("FFmpeg wasn't found.", error);
+        Assert.Equal(StreamState.Idle, streamer.State);
+    }
+
+    [Fact]
+    public void Two_targets_go_through_the_tee_muxer_and_the_keys_stay_out_of_the_log()
+    {
+        using var first = new Receiver("secretkey1");
+        using var second = new Receiver("secretkey2");
+        using var audio = new ProgramAudio();
+        using var streamer = new VideoStreamer(audio.Ring, 44100, 2);
+        var cfg = Banner(first.Target);
+        cfg.Targets.Add(second.Target);
+        Assert.Null(streamer.Start(cfg));
+
+        Until(() => streamer.State == StreamState.Live, 90);
+        Until(() => first.Got("Video: h264") && second.Got("Video: h264"), 60);
+        streamer.Stop();
+
+        using var log = new StreamReader(new FileStream(VideoStreamer.LogPath, FileMode.Open,
+            FileAccess.Read, FileShare.ReadWrite));
+        var text = log.ReadToEnd();
+        Assert.Contains("-f tee", text);
+        Assert.DoesNotContain("secretkey", text);
+    }
+
+    [Fact]
+    public void The_stand_in_camera_is_listed_gets_a_mode_and_previews_jpeg_frames()
+    {
+        var ffmpeg = StubFfmpeg();
+        Assert.Equal([StandInCamera], CameraDevices.List(ffmpeg));
+        Assert.Equal(new CameraMode(1280, 720, 30, "mjpeg", false), CameraDevices.BestMode(ffmpeg, StandInCamera, 1920, 1080));
+        Assert.Null(CameraDevices.BestMode(ffmpeg, "No Such Camera", 1280, 720));
+        Assert.Null(CameraPreview.Start(Path.Combine(TestData.NewDir(), "ffmpeg"), StandInCamera, (_, _) => { }));
+
+        var frames = 0;
+        object? sender = null;
+        byte[]? frame = null;
+        var preview = CameraPreview.Start(ffmpeg, StandInCamera, (s, f) => { sender = s; frame = f; Interlocked.Increment(ref frames); });
+        Assert.NotNull(preview);
+        try
+        {
+            Until(() => frames >= 3, 60);
+            Assert.Same(preview, sender);
+            Assert.Equal([0xFF, 0xD8], frame![..2]);
+            Assert.Equal([0xFF, 0xD9], frame[^2..]);
+            Assert.False(preview.HasEnded);
+        }
+        finally { preview.Stop(); }
+        Until(() => preview.HasEnded, 30);
+    }
+
+    // ----- helpers -----
+
+    /// <summary>A banner run to the target, with a small PNG made by FFmpeg.</summary>
+    private static VideoStreamStartConfig Banner(VideoStreamTarget target)
+    {
+        var png = Path.Combine(TestData.NewDir(), "banner.png");
+        using (var p = Process.Start("ffmpeg", ["-hide_banner", "-loglevel", "error", "-nostdin", "-f", "lavfi",
+                   "-i", "testsrc=size=320x180", "-frames:v", "1", png]))
+            Assert.True(p.WaitForExit(60_000));
+        return new VideoStreamStartConfig
+        {
+            Source = VideoSourceKind.Banner, BannerPath = png, Width = 640, Height = 360, VideoKbps = 800,
+            Targets = [target],
+        };
+    }
+
+    private static void Until(Func<bool> condition, int seconds)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(seconds);
+        while (!condition())
+        {
+            Assert.True(DateTime.UtcNow < deadline, $"not reached within {seconds} s");
+            Thread.Sleep(100);
+        }
+    }
+
+    private static int FreePort()
+    {
+        var l = new TcpListener(IPAddress.Loopback, 0);
+        l.Start();
+        var port = ((IPEndPoint)l.LocalEndpoint).Port;
+        l.Stop();
+        return port;
+    }
+
+    private static string StubFfmpeg()
+    {
+        for (var dir = new DirectoryInfo(AppContext.BaseDirectory); dir is not null; dir = dir.Parent)
+        {
+            var stub = Path.Combine(dir.FullName, "stubs", "ffmpeg", "ffmpeg");
+            if (File.Exists(stub)) return stub;
+        }
+        throw new FileNotFoundException("stubs/ffmpeg/ffmpeg");
+    }
+
+    /// <summary>A second FFmpeg listening as an RTMP server on loopback, keeping what it prints.</summary>
+    private sealed class Receiver : IDisposable
+    {
+        private readonly Process _proc;
+        private readonly StringBuilder _err = new();
+
+        public Receiver(string key)
+        {
+            var port = FreePort();
+            Target = new VideoStreamTarget { Url = $"rtmp://127.0.0.1:{port}/live", StreamKey = key };
+            var psi = new ProcessStartInfo("ffmpeg", ["-hide_banner", "-nostdin", "-listen", "1", "-f", "flv",
+                "-i", Target.FullUrl, "-c", "copy", "-f", "null", "-"]) { RedirectStandardError = true };
+            _proc = Process.Start(psi)!;
+            _proc.ErrorDataReceived += (_, e) => { lock (_err) _err.AppendLine(e.Data); };
+            _proc.BeginErrorReadLine();
+            Thread.Sleep(1000);   // a head start to listen; the streamer retries a refused start anyway
+        }
+
+        public VideoStreamTarget Target { get; }
+
+        public bool Got(string text) { lock (_err) return _err.ToString().Contains(text); }
+
+        public void Dispose()
+        {
+            try { _proc.Kill(); } catch { }
+            _proc.Dispose();
+        }
+    }
+
+    /// <summary>A 440 Hz tone written into the program audio ring in real time.</summary>
+    private sealed class ProgramAudio : IDisposable
+    {
+        private readonly CancellationTokenSource _cts = new();
+
+        public ProgramAudio()
+        {
+            _ = Task.Run(async () =>
+            {
+                var block = new float[2205 * 2];
+                var n = 0L;
+                while (!_cts.IsCancellationRequested)
+                {
+                    for (var i = 0; i < 2205; i++, n++)
+                        block[i * 2] = block[i * 2 + 1] = (float)Math.Sin(2 * Math.PI * 440 * n / 44100) * 0.3f;
+                    Ring.Write(block);
+                    await Task.Delay(50);
+                }
+            });
+        }
+
+        public FloatRingBuffer Ring { get; } = new(2, 44100 * 2);
+
+        public void Dispose() => _cts.Cancel();
+    }
+}
