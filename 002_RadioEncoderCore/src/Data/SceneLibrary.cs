@@ -8,6 +8,7 @@ using System.Text.Json;
 using System.Runtime.InteropServices;
 using CommunityToolkit.Mvvm.ComponentModel;
 using RadioEncoder.Core.Audio;
+using RadioEncoder.Core.Models;
 
 namespace RadioEncoder.Core.Data;
 

@@ -5,6 +5,7 @@
  * set.
  */
 using RadioEncoder.Core.Audio;
+using RadioEncoder.Core.Data;
 
 namespace RadioEncoder.Core.Models;
 
