@@ -12,12 +12,6 @@ using System.Text;
 
 namespace RadioEncoder.Core.Streaming;
 
-/// <summary>
-/// Failed is terminal for a run: the loop returns on a fatal handshake answer, and Stop leaves
-/// Failed in place so Error stays visible.
-/// </summary>
-public enum StreamState { Idle, Connecting, Live, Reconnecting, Failed }
-
 /// <summary>Live view of how healthy the uplink is — bars, round trip, and how much audio is queued to send.</summary>
 public sealed record StreamHealth(SignalLevel Level, int Bars, int RttMs, double BacklogSeconds)
 {
@@ -226,7 +220,7 @@ public sealed class StreamClient : IDisposable
                 if (now is not { } snap)
                 {
                     // Unreadable mid-teardown — a little while of that is normal, a lot means dead.
-                    Health = new StreamHealth(networkUp ? SignalLevel.Unknown : SignalLevel.Unavailable, 0, 0, 0);
+                    Health = new StreamHealth(networkUp ? SignalLevel.Unknown : SignalLevel.NoNetwork, 0, 0, 0);
                     // Counters unreadable while two consecutive seconds were offline is taken as a
                     // dead link.
                     if (offlineFor >= 2) { Kill(tcp, down); break; }
@@ -258,14 +252,14 @@ public sealed class StreamClient : IDisposable
                 // Checked worst first: offline, three stalled seconds, then the Poor, Fair and
                 // Good thresholds. Example: 150 ms smoothed round trip, 1.5 s backlog and no
                 // retransmits lands on Fair, because the backlog exceeds 1 s.
-                var level = !networkUp && offlineFor >= 1 ? SignalLevel.Unavailable
+                var level = !networkUp && offlineFor >= 1 ? SignalLevel.NoNetwork
                     : stalledFor >= 3 ? SignalLevel.Stalled
                     : newTimeout || backlogSec > 2 || retransPct > 0.20 ? SignalLevel.Poor
                     : rttEma > 500 || backlogSec > 1 || retransPct > 0.05 ? SignalLevel.Fair
                     : rttEma > 200 || retransPct > 0 ? SignalLevel.Good
                     : SignalLevel.Excellent;
 
-                // Stalled, Unavailable and Unknown all map to zero bars.
+                // Stalled, NoNetwork and Unknown all map to zero bars.
                 int bars = level switch
                 {
                     SignalLevel.Excellent => 4, SignalLevel.Good => 3,
