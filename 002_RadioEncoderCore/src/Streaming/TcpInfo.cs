@@ -20,10 +20,10 @@ public static class TcpInfo
     /// tcpi_bytes_acked (not below 0).</param>
     /// <param name="RttUs">Smoothed round trip in microseconds. Windows: RttUs. Linux: tcpi_rtt.</param>
     /// <param name="BytesRetrans">Bytes retransmitted in all. Windows: BytesRetrans. Linux: tcpi_bytes_retrans.</param>
-    /// <param name="TimeoutEpisodes">Retransmission timeouts; a rise means a new one. Windows: TimeoutEpisodes
-    /// (a running total). Linux keeps no running total: tcpi_retransmits, the timeouts in a row on
-    /// the oldest unacknowledged data, which rises at each timeout and drops to 0 when data is
-    /// acknowledged again.</param>
+    /// <param name="TimeoutEpisodes">Retransmission-timeout episodes; a rise means a new one. Windows:
+    /// TimeoutEpisodes. Linux 6.7 and later: tcpi_total_rto_recoveries, the same running total.
+    /// Older kernels keep no total, so tcpi_retransmits stands in: the timeouts in a row on the oldest
+    /// unacknowledged data, which rises at each timeout and drops to 0 once data is acknowledged.</param>
     public readonly record struct Snapshot(ulong BytesOut, ulong BytesInFlight, uint RttUs, ulong BytesRetrans, uint TimeoutEpisodes);
 
     /// <summary>WSAIoctl control code _WSAIORW(IOC_VENDOR, 39).</summary>
@@ -33,6 +33,8 @@ public static class TcpInfo
     private const int IpProtoTcp = 6, LinuxTcpInfo = 11;
     /// <summary>struct tcp_info up to tcpi_bytes_retrans (Linux 4.19 and later).</summary>
     private const int LinuxTcpInfoMinSize = 216;
+    /// <summary>struct tcp_info up to tcpi_total_rto_recoveries (Linux 6.7 and later).</summary>
+    private const int LinuxTcpInfoRtoSize = 244;
 
     /// <summary>
     /// Reads the counters, or returns null where the system doesn't answer (another platform, an
@@ -71,7 +73,7 @@ public static class TcpInfo
         Span<byte> info = stackalloc byte[256];
         int n = socket.GetRawSocketOption(IpProtoTcp, LinuxTcpInfo, info);
         if (n < LinuxTcpInfoMinSize) return null;
-        byte retransmits = info[2];
+        uint timeouts = n >= LinuxTcpInfoRtoSize ? BitConverter.ToUInt16(info[242..]) : info[2];
         uint rtt = BitConverter.ToUInt32(info[68..]);
         ulong acked = BitConverter.ToUInt64(info[120..]);
         ulong sent = BitConverter.ToUInt64(info[200..]);
@@ -82,6 +84,6 @@ public static class TcpInfo
             BytesInFlight: outBytes > acked ? outBytes - acked : 0,
             RttUs: rtt,
             BytesRetrans: retrans,
-            TimeoutEpisodes: retransmits);
+            TimeoutEpisodes: timeouts);
     }
 }
