@@ -180,7 +180,7 @@ public partial class RecordingUploader : ObservableObject
         try
         {
             JsonObject asset = await session.ApiWith(client).UploadRecordingAsync(
-                station.Id, path, folder, progress: (sent, total) =>
+                station.Id, path, folder, onProgress: (sent, total) =>
                 {
                     up.Sent = sent;
                     up.Total = total;
