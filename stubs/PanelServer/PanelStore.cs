@@ -11,6 +11,8 @@ namespace PanelServer;
 
 sealed class PanelData
 {
+    /// <summary>What the file stands in for (JSON has no comments).</summary>
+    public string? About { get; set; }
     public StreamServer StreamServer { get; set; } = new();
     public List<Account> Accounts { get; set; } = [];
     public List<StationRecord> Stations { get; set; } = [];
