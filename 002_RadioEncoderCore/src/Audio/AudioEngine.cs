@@ -176,6 +176,8 @@ public sealed class AudioEngine : IDisposable
             enc = new Mp3Encoder(file, SampleRate, Channels, bitrateKbps);
             // Pre-roll: what the ring already holds.
             int preFrames = Math.Min(preSeconds * SampleRate, Mixer.HighlightRing.AvailableFrames);
+            // The pre-roll is the newest audio: anything older in the ring is dropped first.
+            Mixer.HighlightRing.Drop(Mixer.HighlightRing.AvailableFrames - preFrames);
             // Pre-roll is limited to what the ring holds. Asking for 10 s (441000 frames) while
             // 200000 are available encodes 200000.
             if (preFrames > 0) EncodeHighlightFrames(enc, preFrames);
@@ -624,11 +626,13 @@ public sealed class AudioEngine : IDisposable
         if (!Recording && _recordFile is null) return;
         Recording = false;
         // The tee is detached before the file is closed. The worker also reapplies _recordFile
-        // under the lock before each encode, and that field is null once the block below has run.
+        // under the lock before each encode, so the detach is repeated inside the lock: a pass
+        // that reapplied the file in between never writes to it closed.
         _tee.SetFileTarget(null);
         StopWorkerIfIdle();
         using (_recordLock.EnterScope())
         {
+            _tee.SetFileTarget(null);
             _recordFile?.Dispose();
             _recordFile = null;
         }
