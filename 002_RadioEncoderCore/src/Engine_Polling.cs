@@ -54,7 +54,7 @@ public partial class Engine
             // Show just went live.
             _wasLive = true;
         }
-        else if (_wasLive && (st == StreamState.Stopped || st == StreamState.Failed))
+        else if (_wasLive && (st == StreamState.Idle || st == StreamState.Failed))
         {
             // Show just went down (unexpected or manual).
             _wasLive = false;
