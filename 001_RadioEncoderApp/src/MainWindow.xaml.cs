@@ -10,6 +10,7 @@
  * optional checklist and the engine's connect in that order, and tool windows open once each
  * through ShowOrActivate.
  */
+using System.IO;
 using System.Net.Http;
 using System.Windows;
 using System.Windows.Controls;
@@ -21,7 +22,6 @@ using RadioEncoder.App.Windows;
 using RadioEncoder.Core;
 using RadioEncoder.Core.Audio;
 using RadioEncoder.Core.Data;
-using RadioEncoder.Core.Helpers;
 using RadioEncoder.Core.Net;
 using RadioEncoder.Core.Streaming;
 
@@ -607,12 +607,12 @@ public partial class MainWindow : Window
         NoMicBadge.Visibility = engine.HasMicrophone ? Visibility.Collapsed : Visibility.Visible;
 
         // Auto-talk is the always-on mode with the voice-activated setting switched on.
-        var autoTalk = engine.MicMode == MicMode.AlwaysOn && s.AutoTalkOn;
-        // Always-on and auto-talk share MicMode.AlwaysOn, so the always-on button lights only when
+        var autoTalk = engine.MicMode == MicMode.Always && s.AutoTalkOn;
+        // Always-on and auto-talk share MicMode.Always, so the always-on button lights only when
         // auto-talk is off, and exactly one of the four mode buttons is highlighted.
-        SetMicHighlight(MicAlwaysBtnDeck, engine.MicMode == MicMode.AlwaysOn && !autoTalk);
+        SetMicHighlight(MicAlwaysBtnDeck, engine.MicMode == MicMode.Always && !autoTalk);
         SetMicHighlight(MicAutoTalkBtnDeck, autoTalk);
-        SetMicHighlight(MicTapBtnDeck, engine.MicMode == MicMode.PushToTalk);
+        SetMicHighlight(MicTapBtnDeck, engine.MicMode == MicMode.TapToTalk);
         SetMicHighlight(MicOffBtnDeck, engine.MicMode == MicMode.Off);
 
         UpdateMicBig(engine, autoTalk);
@@ -728,7 +728,7 @@ public partial class MainWindow : Window
 
         // Video status appears on the deck only when the setting opts in and the video stream
         // isn't off.
-        var showVideo = s.VideoShowOnDeck && engine.VideoState != StreamState.Off;
+        var showVideo = s.VideoShowOnDeck && engine.VideoState != StreamState.Idle;
         VideoDeckPill.Visibility = showVideo ? Visibility.Visible : Visibility.Collapsed;
         if (showVideo)
         {
@@ -795,7 +795,7 @@ public partial class MainWindow : Window
         var health = engine.StreamHealth;
         // The chip shows only while on air with some connection; otherwise it collapses and
         // nothing else is computed.
-        var live = engine.IsOnAir && health.Level != SignalLevel.NoConnection;
+        var live = engine.IsOnAir && health.Level != SignalLevel.Unknown;
         SignalChip.Visibility = live ? Visibility.Visible : Visibility.Collapsed;
         if (!live) return;
 
@@ -994,8 +994,8 @@ public partial class MainWindow : Window
         // Talking means the mic actually feeds the mix: always-on (auto-talk included), or
         // tap-to-talk with PTT engaged; without a microphone nothing counts.
         var hasMic = engine.HasMicrophone;
-        var talking = hasMic && (engine.MicMode == MicMode.AlwaysOn
-            || (engine.MicMode == MicMode.PushToTalk && engine.Ptt));
+        var talking = hasMic && (engine.MicMode == MicMode.Always
+            || (engine.MicMode == MicMode.TapToTalk && engine.Ptt));
         var voice = autoTalk && engine.Meters.VoiceActive;
 
         MicBigButton.Background = talking ? (System.Windows.Media.Brush)FindResource("BrandGradientBrush") : (System.Windows.Media.Brush)FindResource(hasMic ? "SurfaceBrush" : "Surface2Brush");
@@ -1011,7 +1011,7 @@ public partial class MainWindow : Window
         // over plain always-on.
         MicBigLabel.Text = !hasMic ? Loc["Deck_MicBig_Off"]
             : autoTalk ? Loc["Deck_MicBig_AutoTalk"]
-            : engine.MicMode == MicMode.AlwaysOn ? Loc["Deck_MicBig_Live"]
+            : engine.MicMode == MicMode.Always ? Loc["Deck_MicBig_Live"]
             : engine.MicMode == MicMode.Off ? Loc["Deck_MicBig_Off"]
             : engine.Ptt ? Loc["Deck_MicBig_Talking"] : Loc["Deck_MicBig_TapToTalk"];
         // In tap-to-talk the idle hint depends on PttHoldMode, describing holding the button
@@ -1019,15 +1019,15 @@ public partial class MainWindow : Window
         MicBigHint.Text = !hasMic ? Loc["Deck_MicHint_Unavailable"]
             : voice ? Loc["Deck_MicHint_AutoTalking"]
             : autoTalk ? Loc["Deck_MicHint_Auto"]
-            : engine.MicMode == MicMode.AlwaysOn ? Loc["Deck_MicHint_Always"]
+            : engine.MicMode == MicMode.Always ? Loc["Deck_MicHint_Always"]
             : engine.MicMode == MicMode.Off ? Loc["Deck_MicHint_Off"]
             : engine.Ptt ? Loc["Deck_MicHint_Talking"] : _container.Settings.PttHoldMode ? Loc["Deck_MicHint_Hold"] : Loc["Deck_MicHint_Tap"];
         MicBigButton.Cursor = hasMic ? System.Windows.Input.Cursors.Hand : System.Windows.Input.Cursors.Arrow;
 
         MicModeSubText.Text = engine.MicMode switch
         {
-            MicMode.AlwaysOn => autoTalk ? Loc["Deck_MicSub_AutoTalk"] : Loc["Deck_MicSub_Always"],
-            MicMode.PushToTalk => Loc["Deck_MicSub_Tap"],
+            MicMode.Always => autoTalk ? Loc["Deck_MicSub_AutoTalk"] : Loc["Deck_MicSub_Always"],
+            MicMode.TapToTalk => Loc["Deck_MicSub_Tap"],
             _ => Loc["Deck_MicSub_Off"],
         };
         MicLivePill.Visibility = talking ? Visibility.Visible : Visibility.Collapsed;
@@ -1040,7 +1040,7 @@ public partial class MainWindow : Window
     private void MicBig_MouseDown(object sender, MouseButtonEventArgs e)
     {
         var engine = _container.Engine;
-        if (!engine.HasMicrophone || engine.MicMode != MicMode.PushToTalk) return;
+        if (!engine.HasMicrophone || engine.MicMode != MicMode.TapToTalk) return;
         if (e.ClickCount > 1) return;   // double-click opens the mode-switch dialog instead
         if (_container.Settings.PttHoldMode)
         {
@@ -1064,10 +1064,10 @@ public partial class MainWindow : Window
         var engine = _container.Engine;
         // Nothing is offered when already in tap-to-talk or without a microphone; the message
         // depends on the mode being left.
-        if (!engine.HasMicrophone || engine.MicMode == MicMode.PushToTalk) return;
+        if (!engine.HasMicrophone || engine.MicMode == MicMode.TapToTalk) return;
         var message = engine.MicMode == MicMode.Off ? Loc["Deck_SwitchTap_FromOff"] : Loc["Deck_SwitchTap_FromAlways"];
         if (MessageBox.Show(this, message, Loc["Deck_SwitchTap_Title"], MessageBoxButton.OKCancel, MessageBoxImage.Question) == MessageBoxResult.OK)
-            engine.SetMicMode(MicMode.PushToTalk);
+            engine.SetMicMode(MicMode.TapToTalk);
     }
 
     private void AudioRetry_Click(object sender, RoutedEventArgs e) => _container.Engine.RetryAudio();
@@ -1165,7 +1165,7 @@ public partial class MainWindow : Window
                 Width = 10, Height = 10, Fill = item.Status switch
                 {
                     RadioEncoder.Core.Data.ChecklistStatus.Ok => (System.Windows.Media.Brush)FindResource("GoodBrush"),
-                    RadioEncoder.Core.Data.ChecklistStatus.Warning => (System.Windows.Media.Brush)FindResource("WarnBrush"),
+                    RadioEncoder.Core.Data.ChecklistStatus.Warn => (System.Windows.Media.Brush)FindResource("WarnBrush"),
                     _ => (System.Windows.Media.Brush)FindResource("BadBrush"),
                 }, Margin = new Thickness(0, 4, 10, 0), VerticalAlignment = VerticalAlignment.Top,
             };
@@ -1280,7 +1280,7 @@ public partial class MainWindow : Window
         StreamStatusText.Text = engine.StreamState switch
         {
             StreamState.Live => "● Live — " + FormatDuration(engine.StreamSeconds)
-                + (engine.StreamHealth.Level == SignalLevel.NoConnection
+                + (engine.StreamHealth.Level == SignalLevel.Unknown
                     ? "" : $" · {SignalLabel(engine.StreamHealth)} ({engine.StreamHealth.RttMs} ms)"),
             StreamState.Connecting => "Connecting…",
             StreamState.Reconnecting => "Reconnecting…",
@@ -1312,8 +1312,8 @@ public partial class MainWindow : Window
     {
         GoLiveMenuItem.Header = engine.IsOnAir ? Localization.Loc.Instance["Menu_Broadcast_EndBroadcast"] : Localization.Loc.Instance["Menu_Broadcast_GoLive"];
         RecordMenuItem.Header = engine.Recording ? Localization.Loc.Instance["Menu_Broadcast_StopRecording"] : Localization.Loc.Instance["Menu_Broadcast_StartRecording"];
-        MicAlwaysOnMenuItem.IsChecked = engine.MicMode == MicMode.AlwaysOn;
-        MicTapToTalkMenuItem.IsChecked = engine.MicMode == MicMode.PushToTalk;
+        MicAlwaysOnMenuItem.IsChecked = engine.MicMode == MicMode.Always;
+        MicTapToTalkMenuItem.IsChecked = engine.MicMode == MicMode.TapToTalk;
         MicOffMenuItem.IsChecked = engine.MicMode == MicMode.Off;
     }
 
@@ -1348,16 +1348,16 @@ public partial class MainWindow : Window
         // Always-on and auto-talk use the same mic mode and differ only in AutoTalkOn, so the
         // setting is written before the mode.
         _container.Settings.AutoTalkOn = false;
-        _container.Engine.SetMicMode(MicMode.AlwaysOn);
+        _container.Engine.SetMicMode(MicMode.Always);
     }
 
     private void MicAutoTalk_Click(object sender, RoutedEventArgs e)
     {
         _container.Settings.AutoTalkOn = true;
-        _container.Engine.SetMicMode(MicMode.AlwaysOn);
+        _container.Engine.SetMicMode(MicMode.Always);
     }
 
-    private void MicTapToTalk_Click(object sender, RoutedEventArgs e) => _container.Engine.SetMicMode(MicMode.PushToTalk);
+    private void MicTapToTalk_Click(object sender, RoutedEventArgs e) => _container.Engine.SetMicMode(MicMode.TapToTalk);
     private void MicOff_Click(object sender, RoutedEventArgs e) => _container.Engine.SetMicMode(MicMode.Off);
 
     /// <summary>

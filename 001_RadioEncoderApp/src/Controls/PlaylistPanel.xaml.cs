@@ -20,6 +20,7 @@ using RadioEncoder.App.Windows;
 using RadioEncoder.Core;
 using RadioEncoder.Core.Audio;
 using RadioEncoder.Core.Data;
+using Track = RadioEncoder.Core.Data.Track;
 
 namespace RadioEncoder.App.Controls;
 

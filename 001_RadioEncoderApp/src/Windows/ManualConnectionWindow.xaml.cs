@@ -43,7 +43,7 @@ public partial class ManualConnectionWindow : Window
             UsernameBox.Text = connection.Username ?? "source";
             PasswordBox.Password = connection.Password ?? "";
 
-            if (connection.ServerType == ServerType.Shoutcast)
+            if (connection.ServerType == ServerType.ShoutcastV1)
                 ShoutcastRadio.IsChecked = true;
             else
                 IcecastRadio.IsChecked = true;
@@ -104,7 +104,7 @@ public partial class ManualConnectionWindow : Window
             Mount = IsShoutcast ? "/" : MountBox.Text.Trim() is { Length: > 0 } mount ? mount : "/live",
             Username = IsShoutcast ? null : UsernameBox.Text.Trim() is { Length: > 0 } user ? user : "source",
             Password = password,
-            ServerType = IsShoutcast ? ServerType.Shoutcast : ServerType.Icecast,
+            ServerType = IsShoutcast ? ServerType.ShoutcastV1 : ServerType.Icecast,
         };
 
         var name = NameBox.Text.Trim();

@@ -43,14 +43,14 @@ public partial class VideoStreamWindow : Window
     private static readonly object LiveSource = new();
     /// <summary>
     /// Maps QualityCombo indexes to presets, so the items added in the constructor must stay in
-    /// this order; for example, index 2 selects HD1080, and HD1080 loads back as index 2.
+    /// this order; for example, index 2 selects Hd, and Hd loads back as index 2.
     /// </summary>
     private static readonly VideoQualityPreset[] QualityOrder =
     [
         VideoQualityPreset.Auto,
-        VideoQualityPreset.HD720,
-        VideoQualityPreset.HD1080,
-        VideoQualityPreset.HD1440,
+        VideoQualityPreset.Sd,
+        VideoQualityPreset.Hd,
+        VideoQualityPreset.FullHd,
     ];
     /// <summary>
     /// True while code rather than the user sets control values; every change handler then returns
@@ -358,14 +358,14 @@ public partial class VideoStreamWindow : Window
 
     private void UpdateQualityNote()
     {
-        // HD1440 gets the warning text in the warning brush; Auto gets its own note; other presets
+        // FullHd gets the warning text in the warning brush; Auto gets its own note; other presets
         // get the generic note in the muted brush.
-        QualityNoteText.Text = _container.Settings.VideoQuality == VideoQualityPreset.HD1440
+        QualityNoteText.Text = _container.Settings.VideoQuality == VideoQualityPreset.FullHd
             ? Loc["Video_Quality_FullHd_Warning"]
             : _container.Settings.VideoQuality == VideoQualityPreset.Auto
             ? Loc["Video_Quality_Auto_Note"]
             : Loc["Video_Quality_Note"];
-        QualityNoteText.Foreground = _container.Settings.VideoQuality == VideoQualityPreset.HD1440
+        QualityNoteText.Foreground = _container.Settings.VideoQuality == VideoQualityPreset.FullHd
             ? (Brush)FindResource("WarnBrush")
             : (Brush)FindResource("MuteBrush");
     }
@@ -414,22 +414,22 @@ public partial class VideoStreamWindow : Window
             StreamState.Live => "● " + Loc["Video_Status_Live"] + " — " + FormatDuration(engine.VideoLiveSeconds),
             StreamState.Connecting => Loc["Video_Status_Connecting"],
             StreamState.Reconnecting => Loc["Video_Status_Reconnecting"],
-            StreamState.Permanent_Failure => Loc["Video_Status_Failed"],
+            StreamState.Failed => Loc["Video_Status_Failed"],
             _ => Loc["Video_Status_Idle"],
         };
         StatusPill.Background = state switch
         {
             StreamState.Live => (Brush)FindResource("LiveBrush"),
-            StreamState.Permanent_Failure => (Brush)FindResource("BadBrush"),
+            StreamState.Failed => (Brush)FindResource("BadBrush"),
             StreamState.Connecting or StreamState.Reconnecting => (Brush)FindResource("WarnBrush"),
             _ => (Brush)FindResource("Surface2Brush"),
         };
         StatusText.Foreground = state == StreamState.Idle ? (Brush)FindResource("InkBrush") : Brushes.White;
         GoLiveButton.Content = state is StreamState.Live or StreamState.Connecting or StreamState.Reconnecting
             ? Loc["Video_Stop"] : Loc["Video_GoLive"];
-        // The pattern binds before &&, so this means (Reconnecting or Permanent_Failure) with a
+        // The pattern binds before &&, so this means (Reconnecting or Failed) with a
         // non-empty error; Connecting and Live never show it.
-        var showError = state is StreamState.Reconnecting or StreamState.Permanent_Failure
+        var showError = state is StreamState.Reconnecting or StreamState.Failed
                         && !string.IsNullOrEmpty(engine.VideoError);
         ErrorText.Visibility = showError ? Visibility.Visible : Visibility.Collapsed;
         ErrorText.Text = engine.VideoError;
