@@ -8,7 +8,7 @@
  * plus the pages a browser opens: oauth/authorize (stands in for Google's authorization page:
  * redirects straight back with a code bound to the PKCE challenge), pay/{ref} (takes no payment)
  * and logos/{file}. Billing answers unpaid: an order stays pending until a test's own call to
- * POST _test/orders/{ref}/paid. Errors use the panel's envelope { message, errors?, two_factor_required? }.
+ * POST _test/orders/{ref}/paid, which exists only under --test-billing true. Errors use the panel's envelope { message, errors?, two_factor_required? }.
  * Start: dotnet run --project stubs/PanelServer -- --urls http://127.0.0.1:5080 [--data path/panel-data.json]
  */
 using System.Security.Cryptography;
@@ -331,8 +331,10 @@ app.MapGet("/logos/{file}", (string file) =>
     Path.Combine(store.LibraryDir, "logos", Path.GetFileName(file)) is var p && File.Exists(p)
         ? Results.File(p, p.EndsWith(".png") ? "image/png" : "image/jpeg") : Results.NotFound());
 
-// -- Test only: the one way an order becomes paid (and its account is opened).
+// -- Test only: the one way an order becomes paid (and its account is opened). Mapped only when
+// the tests start the stand-in with --test-billing true.
 
+if (app.Configuration["test-billing"] == "true")
 app.MapPost("/_test/orders/{reference}/paid", (string reference) =>
 {
     lock (store.Gate)

@@ -34,7 +34,7 @@ public sealed class PanelServerFixture : IDisposable
         Url = $"http://127.0.0.1:{FreePort()}";
         _process = Process.Start(new ProcessStartInfo("dotnet")
         {
-            ArgumentList = { dll.FullName, "--urls", Url, "--data", dataFile },
+            ArgumentList = { dll.FullName, "--urls", Url, "--data", dataFile, "--test-billing", "true" },
             RedirectStandardOutput = true, RedirectStandardError = true,
         })!;
         _process.BeginOutputReadLine();
