@@ -1,7 +1,8 @@
 /*
  * Builds Engine as the program does (settings, playlists, history, sweepers and scenes loaded from
  * a test folder, Init on the stand-in devices) and drives Poll as the program's 200 ms timer does.
- * Also makes WAV and tagged MP3 files, and plays an Icecast server on 127.0.0.1 that accepts the
+ * (The program's 40 ms meter timer's Meters.Poll runs on each tick too, as the dead-air guardian
+ * and the advisor read the meters.) Also makes WAV and tagged MP3 files, and plays an Icecast server on 127.0.0.1 that accepts the
  * source, reads the audio, can drop it, and records the admin requests it receives. Every Engine
  * test runs in the "Engine" collection, alone, because Engine uses process-wide things (the
  * stand-in's WAV variables, the active-playlist file in AppPaths.DataDir, SecureStore).
@@ -55,24 +56,31 @@ internal sealed class EngineHarness : IDisposable
         Engine.Init();
     }
 
-    /// <summary>Polls every 200 ms on this thread, as the program's timer does, until the condition holds.</summary>
+    /// <summary>One tick of the program's timers: the meter timer's Meters.Poll, then Engine.Poll.</summary>
+    public void Tick()
+    {
+        Engine.Meters.Poll();
+        Engine.Poll();
+    }
+
+    /// <summary>Ticks every 200 ms on this thread, as the program's poll timer does, until the condition holds.</summary>
     public void PollUntil(Func<bool> cond, string what, double seconds = 30)
     {
         var until = DateTime.UtcNow.AddSeconds(seconds);
         while (true)
         {
-            Engine.Poll();
+            Tick();
             if (cond()) return;
             Assert.True(DateTime.UtcNow < until, "Timed out waiting for " + what);
             Thread.Sleep(200);
         }
     }
 
-    /// <summary>Polls every 200 ms for the given time.</summary>
+    /// <summary>Ticks every 200 ms for the given time.</summary>
     public void PollFor(double seconds)
     {
         var until = DateTime.UtcNow.AddSeconds(seconds);
-        while (DateTime.UtcNow < until) { Engine.Poll(); Thread.Sleep(200); }
+        while (DateTime.UtcNow < until) { Tick(); Thread.Sleep(200); }
     }
 
     /// <summary>A manual station pointing at the fake server (password "hack me").</summary>
