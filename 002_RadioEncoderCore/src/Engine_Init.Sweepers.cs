@@ -15,8 +15,8 @@ public partial class Engine
     private bool _batteryWarned;
     private int _slowTick;
 
-    public DateTimeOffset? SweeperNextDueAt(Sweeper s) => _sweeperNextDueAt.GetValueOrDefault(s.Id);
-    public DateTimeOffset? SweeperLastFiredAt(Sweeper s) => _sweeperLastFiredAt.GetValueOrDefault(s.Id);
+    public DateTimeOffset? SweeperNextDueAt(Sweeper s) => _sweeperNextDueAt.TryGetValue(s.Id, out var at) ? at : null;
+    public DateTimeOffset? SweeperLastFiredAt(Sweeper s) => _sweeperLastFiredAt.TryGetValue(s.Id, out var at) ? at : null;
     /// <summary>
     /// Stays busy while a sweeper sequence owns the bus, even between its tracks when the jingle
     /// deck has stopped.

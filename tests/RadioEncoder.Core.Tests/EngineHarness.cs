@@ -1,11 +1,12 @@
 /*
  * Builds Engine as the program does (settings, playlists, history, sweepers and scenes loaded from
- * a test folder, Init on the stand-in devices) and drives Poll as the program's 200 ms timer does.
- * (The program's 40 ms meter timer's Meters.Poll runs on each tick too, as the dead-air guardian
- * and the advisor read the meters.) Also makes WAV and tagged MP3 files, and plays an Icecast server on 127.0.0.1 that accepts the
- * source, reads the audio, can drop it, and records the admin requests it receives. Every Engine
- * test runs in the "Engine" collection, alone, because Engine uses process-wide things (the
- * stand-in's WAV variables, the active-playlist file in AppPaths.DataDir, SecureStore).
+ * a test folder, Init on the stand-in devices) and ticks it as the program's timers do: Engine.Poll
+ * every 200 ms, each time after the meter timer's Meters.Poll, which the dead-air guardian and the
+ * advisor read. Also makes WAV, MP3 and tagged files, and plays an Icecast server on 127.0.0.1
+ * that accepts the source, reads the audio, can drop it, and records the admin requests it
+ * receives. Every Engine test runs in the "Engine" collection, alone, because Engine uses
+ * process-wide things (the stand-in's WAV variables, the active-playlist file in AppPaths.DataDir,
+ * SecureStore).
  */
 using System.Collections.Concurrent;
 using System.Net;
@@ -105,8 +106,8 @@ internal static class TestAudio
     public static string Tone(string dir, string name, double seconds, float level = 0.3f, float step = 0.06f) =>
         Wav.Write(dir, name, 44100, seconds, i => level * MathF.Sin(i * step));
 
-    /// <summary>A 44.1 kHz stereo MP3 of a tone, encoded by the Core's own encoder, with title and artist tags when given.</summary>
-    public static string Mp3(string dir, string name, double seconds, string? title = null, string? artist = null)
+    /// <summary>A 44.1 kHz stereo MP3 of a tone, encoded by the Core's own encoder.</summary>
+    public static string Mp3(string dir, string name, double seconds)
     {
         var path = Path.Combine(dir, name + ".mp3");
         int frames = (int)(seconds * 44100);
@@ -120,13 +121,16 @@ internal static class TestAudio
         using (var f = File.Create(path))
         using (var enc = new Mp3Encoder(f, 44100, 2, 128))
             enc.EncodePcm16(pcm, pcm.Length);
-        if (title is not null || artist is not null)
-        {
-            using var tagged = TagLib.File.Create(path);
-            tagged.Tag.Title = title;
-            tagged.Tag.Performers = artist is null ? [] : [artist];
-            tagged.Save();
-        }
+        return path;
+    }
+
+    /// <summary>Writes title and artist tags into a WAV or MP3 file (TagLib#); returns the path.</summary>
+    public static string Tag(string path, string title, string artist)
+    {
+        using var file = TagLib.File.Create(path);
+        file.Tag.Title = title;
+        file.Tag.Performers = [artist];
+        file.Save();
         return path;
     }
 }
