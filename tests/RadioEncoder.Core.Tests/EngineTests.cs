@@ -33,6 +33,8 @@ public class EngineTests
         h.PollUntil(() => e.IsLive, "live");
         h.PollUntil(() => server.AudioBytes > 4000 && e.StreamBytes > 4000, "audio at the server");
         Assert.Contains("ice-audio-info: ice-bitrate=96;", Assert.Single(server.SourceRequests));
+        h.PollUntil(() => e.StreamSeconds > 2.5, "time on air");
+        Assert.InRange(e.UplinkKbps, 48, 400);
 
         e.EndBroadcast();
         Assert.Equal(StreamState.Idle, e.StreamState);
@@ -60,14 +62,28 @@ public class EngineTests
 
         GoLive(h, server);
         h.PollUntil(() => e.StreamBytes > 0, "audio sent");
-        // The server drops the source and refuses the redial.
+        // A drop that is redialled keeps the broadcast's entry open and counts the reconnect.
+        server.Drop();
+        h.PollUntil(() => e.IsLive && e.Reconnects == 1, "the redial");
+        var entry = Assert.Single(h.History.Entries);
+        Assert.Null(entry.EndedAt);
+        // The server drops the source again and refuses the redial.
         server.SourceReply = "HTTP/1.0 401 Unauthorized";
         server.Drop();
         h.PollUntil(() => e.StreamState == StreamState.Failed, "the run to fail");
-        var entry = Assert.Single(h.History.Entries);
-        Assert.Equal("Server rejected the username or password", entry.EndReason);
+        Assert.Same(entry, Assert.Single(h.History.Entries));
+        Assert.Equal(("Server rejected the username or password", 1), (entry.EndReason, entry.Reconnects));
         Assert.NotNull(entry.EndedAt);
         Assert.True(entry.Bytes > 0);
+
+        // A panel station's broadcast keeps its station id.
+        var panel = EngineHarness.StationFor(server);
+        panel.Manual = false;
+        panel.Id = 7;
+        server.SourceReply = "HTTP/1.0 200 OK";
+        Assert.Null(e.GoLive(panel));
+        e.EndBroadcast();
+        Assert.Equal(7, h.History.Entries[0].StationId);
     }
 
     [Fact]
@@ -101,6 +117,15 @@ public class EngineTests
         Assert.Equal((ChecklistStatus.Ok, "1 track(s)"), (items["Playlist"].Status, items["Playlist"].Detail));
         Assert.Equal(ChecklistStatus.Ok, items["Dead-air fallback"].Status);
         Assert.False(items.ContainsKey("Safety delay"));
+
+        var scheduled = EngineHarness.StationFor(server);
+        scheduled.Connection.DjMode = "schedule";
+        items = (await e.RunChecklistAsync(scheduled)).ToDictionary(i => i.Label);
+        Assert.Equal(ChecklistStatus.Warn, items["Station credentials"].Status);
+        scheduled.Shows = [new StationShow { WindowOpenNow = true }];
+        scheduled.Status = "suspended";
+        items = (await e.RunChecklistAsync(scheduled)).ToDictionary(i => i.Label);
+        Assert.Equal((ChecklistStatus.Fail, "This station is suspended."), (items["Station credentials"].Status, items["Station credentials"].Detail));
     }
 
     [Fact]
@@ -178,6 +203,18 @@ public class EngineTests
         h.PollUntil(() => !server.AdminRequests.IsEmpty, "the title");
         h.PollFor(0.5);
         Assert.Contains("song=song ", Assert.Single(server.AdminRequests));
+
+        // A direct-stream station's titles go through the relay, not the stream server.
+        e.EndBroadcast();
+        var relayed = new List<(string, string)>();
+        e.DirectStreamTitleRelay = (token, title) => { relayed.Add((token, title)); return Task.CompletedTask; };
+        var direct = Station.CreateDirectStream("dj@radio.test", "Pro", "http://radio.test/", null, "tok", EngineHarness.StationFor(server).Connection, true);
+        Assert.Null(e.GoLive(direct));
+        h.PollUntil(() => e.IsLive, "live");
+        Assert.Null(e.Play(e.Playlist.Tracks[1]));
+        Assert.Equal([("tok", "song")], relayed);
+        h.PollFor(0.5);
+        Assert.Single(server.AdminRequests);
     }
 
     [Fact]
@@ -197,6 +234,13 @@ public class EngineTests
         Assert.Null(e.Cue(t));
         h.Tick();
         Assert.Equal((DeckState.Stopped, null), (e.CueState, e.CueTrack));
+        // A preview that runs out clears itself; a missing file answers with its message.
+        e.ImportFiles([shortOne]);
+        Assert.Null(e.Cue(e.Playlist.Tracks[1]));
+        h.PollUntil(() => e.CueTrack is null && e.CueState == DeckState.Stopped, "the preview's end");
+        File.Delete(shortOne);
+        Assert.Equal("Cannot preview \"short.wav\".", e.Cue(e.Playlist.Tracks[1]));
+        shortOne = TestAudio.Tone(h.Dir, "short", 0.6);
 
         Assert.Equal("Assign a file to this pad first (right-click).", e.FireJingle(1));
         Assert.Equal("Assign a file to this pad first (right-click).", e.FireJingle(9));
@@ -244,6 +288,25 @@ public class EngineTests
     }
 
     [Fact]
+    public void Sweepers_a_disabled_one_never_fires_a_random_one_plays_one_track_and_a_deleted_one_leaves_the_schedule()
+    {
+        using var h = new EngineHarness();
+        var e = h.Engine;
+        var off = h.Sweepers.Create("Off");
+        h.Sweepers.Edit(off, s => { s.Tracks = [TestAudio.Tone(h.Dir, "x", 0.5)]; s.IntervalMinutes = 0; s.Enabled = false; });
+        var sw = h.Sweepers.Create("Random");
+        h.Sweepers.Edit(sw, s => { s.Tracks = [TestAudio.Tone(h.Dir, "r", 4)]; s.IntervalMinutes = 0; });
+
+        h.PollUntil(() => e.SweeperLastFiredAt(sw) is not null && e.JingleState == DeckState.Playing, "the sweeper");
+        Assert.Equal(4, e.Audio.Mixer.Jingle.DurationSec, 1);
+        Assert.NotNull(e.SweeperNextDueAt(sw));
+        Assert.Null(e.SweeperNextDueAt(off) ?? e.SweeperLastFiredAt(off));
+        h.Sweepers.Delete(sw);
+        h.Tick();
+        Assert.Null(e.SweeperNextDueAt(sw));
+    }
+
+    [Fact]
     public void PreviewSweeper_plays_the_first_track_of_a_sequence_on_the_jingle_bus()
     {
         using var h = new EngineHarness();
@@ -285,6 +348,33 @@ public class EngineTests
         h.PollFor(1);
         Assert.Equal(DeckState.Stopped, e.MusicState);
         Assert.False(e.DeadAirTriggered);
+    }
+
+    [Fact]
+    public void Dead_air_stays_quiet_while_music_plays_or_the_guardian_is_off_and_fires_again_after_StopEmergency()
+    {
+        using var server = new FakeIcecast();
+        using var h = new EngineHarness(s => { s.DeadAirOn = true; s.DeadAirSeconds = 1; });
+        var e = h.Engine;
+        e.ImportFiles([TestAudio.Tone(h.Dir, "a", 20), TestAudio.Tone(h.Dir, "b", 20)]);
+        var t = e.Playlist.Tracks;
+        GoLive(h, server);
+        Assert.Null(e.Play());
+        h.PollFor(2);
+        Assert.False(e.DeadAirTriggered);
+
+        // Silence on the current playlist: the guardian moves on to its next track.
+        e.Stop();
+        h.PollUntil(() => e.DeadAirTriggered, "the guardian");
+        Assert.Same(t[1], e.NowPlaying);
+        e.StopEmergency();
+        h.PollUntil(() => e.DeadAirTriggered, "the guardian again");
+        Assert.Same(t[0], e.NowPlaying);
+
+        h.Settings.DeadAirOn = false;
+        e.StopEmergency();
+        h.PollFor(2);
+        Assert.Equal((false, 0.0), (e.DeadAirTriggered, e.DeadAirSilentSeconds));
     }
 
     [Fact]
