@@ -11,7 +11,8 @@ namespace RadioEncoder.Core;
 /// <summary>Battery level and charging state of this machine.</summary>
 public static class PowerStatus
 {
-    private const string SysPower = "/sys/class/power_supply";
+    /// <summary>The kernel's power supply folder; tests point it at a folder of their own.</summary>
+    internal static string SysPower = "/sys/class/power_supply";
 
     /// <summary>The battery charge in percent, or null when there is no battery or no reading.</summary>
     public static int? Get()
