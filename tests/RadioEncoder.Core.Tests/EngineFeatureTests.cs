@@ -2,7 +2,7 @@
  * Engine's smaller jobs, through Engine as the program builds and polls it (EngineHarness): Save a
  * Moment and the air-check recorder, the live advisor, talk modes and push-to-talk, voice presets,
  * scenes, system audio, device selection, the video stream's flag on the mixer, and the one-shot
- * battery warning. The meters are read as the program's meter timer does, by Meters.Poll.
+ * battery warning.
  */
 using System.Diagnostics;
 using System.Net;
@@ -17,9 +17,6 @@ namespace RadioEncoder.Core.Tests;
 [Collection("Engine")]
 public class EngineFeatureTests
 {
-    /// <summary>The meters as the program's meter timer leaves them.</summary>
-    private static Meters Meters(EngineHarness h) { h.Engine.Meters.Poll(); return h.Engine.Meters; }
-
     private static void GoLive(EngineHarness h, FakeIcecast server)
     {
         Assert.Null(h.Engine.GoLive(EngineHarness.StationFor(server)));
@@ -69,7 +66,7 @@ public class EngineFeatureTests
         var loud = TestAudio.Tone(TestData.NewDir(), "loud", 1, level: 0.9f);
         using var h = new EngineHarness(s => { s.MicGain = 4; s.CompressorOn = false; }, micWav: loud);
         var e = h.Engine;
-        bool Clip() { Meters(h); return e.Advice.Any(a => a.RuleId == "clip"); }
+        bool Clip() => e.Advice.Any(a => a.RuleId == "clip");
 
         h.PollUntil(Clip, "the clipping advice");
         var advice = e.Advice.Single(a => a.RuleId == "clip");
@@ -82,7 +79,7 @@ public class EngineFeatureTests
         // Still clipping at 2.52: the advice comes back until it is dismissed.
         h.PollUntil(Clip, "the advice again");
         e.DismissAdvice(e.Advice.Single(a => a.RuleId == "clip"));
-        for (int i = 0; i < 10; i++) { e.Poll(); Assert.False(Clip()); Thread.Sleep(100); }
+        for (int i = 0; i < 10; i++) { h.Tick(); Assert.False(Clip()); Thread.Sleep(100); }
     }
 
     // ----- Talk modes, presets, scenes, system audio, devices -----
@@ -94,7 +91,7 @@ public class EngineFeatureTests
         var e = h.Engine;
         var mixer = e.Audio.Mixer;
         h.PollFor(0.6);
-        Assert.True(Meters(h).Mic < 0.001f);
+        Assert.True(e.Meters.Mic < 0.001f);
 
         // A chosen device is opened afresh: the stand-in now plays a tone.
         Environment.SetEnvironmentVariable("RADIOENCODER_MIC_WAV", TestAudio.Tone(h.Dir, "voice", 1));
@@ -102,14 +99,14 @@ public class EngineFeatureTests
         Assert.False(e.Audio.UsingDefaultCaptureDevice);
         Assert.Equal("Stand-in microphone (no hardware)", e.CaptureDeviceName);
         Assert.Equal("", e.AudioError);
-        h.PollUntil(() => Meters(h).Master > 0.1f, "the mic on air");
+        h.PollUntil(() => e.Meters.Master > 0.1f, "the mic on air");
 
         e.SetMicMode(MicMode.TapToTalk);
         Assert.Equal(MicMode.TapToTalk, mixer.Mode);
-        h.PollUntil(() => Meters(h).Master < 0.001f, "the mic closed");
+        h.PollUntil(() => e.Meters.Master < 0.001f, "the mic closed");
         e.SetPtt(true);
         Assert.True(mixer.Ptt);
-        h.PollUntil(() => Meters(h).Master > 0.1f, "push-to-talk");
+        h.PollUntil(() => e.Meters.Master > 0.1f, "push-to-talk");
         e.TogglePtt();
         Assert.False(e.Ptt || mixer.Ptt);
         e.TogglePtt();
@@ -117,7 +114,7 @@ public class EngineFeatureTests
         e.SetMicMode(MicMode.Off);
         Assert.False(e.Ptt || mixer.Ptt);
         Assert.Equal(MicMode.Off, e.MicMode);
-        h.PollUntil(() => Meters(h).Master < 0.001f, "the mic off");
+        h.PollUntil(() => e.Meters.Master < 0.001f, "the mic off");
     }
 
     [Fact]
@@ -175,10 +172,10 @@ public class EngineFeatureTests
         e.SetSystemAudio(true);
         Assert.True(e.SystemAudio && e.Audio.Mixer.SystemEnabled);
         Assert.Null(e.SystemAudioError);
-        h.PollUntil(() => Meters(h).System > 0.1f, "system audio");
+        h.PollUntil(() => e.Meters.System > 0.1f, "system audio");
         e.SetSystemAudio(false);
         Assert.False(e.SystemAudio || e.Audio.Mixer.SystemEnabled);
-        h.PollUntil(() => Meters(h).System == 0f, "system audio off");
+        h.PollUntil(() => e.Meters.System == 0f, "system audio off");
 
         Environment.SetEnvironmentVariable("RADIOENCODER_SYSTEM_WAV", Path.Combine(h.Dir, "missing.wav"));
         e.SetSystemAudio(true);
