@@ -4,10 +4,6 @@
  * scenes, system audio, device selection, the video stream's flag on the mixer, and the one-shot
  * battery warning.
  */
-using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
-using System.Text;
 using RadioEncoder.Core.Audio;
 using RadioEncoder.Core.Data;
 using RadioEncoder.Core.Streaming;
@@ -188,11 +184,11 @@ public class EngineFeatureTests
     [Fact]
     public void Video_through_the_engine_raises_the_mixers_video_flag_and_stop_lowers_it()
     {
-        using var receiver = new RtmpReceiver();
-        var banner = Banner();
+        using var receiver = new RtmpReceiver("key");
+        var banner = TestData.BannerPng();
         using var h = new EngineHarness(s =>
         {
-            s.VideoPlatform = VideoPlatform.Custom; s.VideoRtmpUrl = receiver.Url; s.VideoStreamKey = "key";
+            s.VideoPlatform = VideoPlatform.Custom; s.VideoRtmpUrl = receiver.Target.Url; s.VideoStreamKey = "key";
             s.VideoSource = VideoSourceKind.Banner; s.VideoBannerPath = banner; s.VideoQuality = VideoQualityPreset.Sd;
         });
         var e = h.Engine;
@@ -211,10 +207,10 @@ public class EngineFeatureTests
     [Fact]
     public void A_refused_video_start_and_a_streamer_that_gives_up_leave_the_video_flag_down()
     {
-        var banner = Banner();
+        var banner = TestData.BannerPng();
         using var h = new EngineHarness(s =>
         {
-            s.VideoPlatform = VideoPlatform.Custom; s.VideoRtmpUrl = $"rtmp://127.0.0.1:{FreePort()}/live";
+            s.VideoPlatform = VideoPlatform.Custom; s.VideoRtmpUrl = $"rtmp://127.0.0.1:{TestData.FreePort()}/live";
             s.VideoSource = VideoSourceKind.Banner; s.VideoBannerPath = banner; s.VideoQuality = VideoQualityPreset.Sd;
         });
         var e = h.Engine;
@@ -281,54 +277,5 @@ public class EngineFeatureTests
             Assert.DoesNotContain(e.Advice, a => a.RuleId == "battery");
         }
         finally { PowerStatus.SysPower = sys; }
-    }
-
-    // ----- helpers -----
-
-    /// <summary>A small PNG banner made by FFmpeg.</summary>
-    private static string Banner()
-    {
-        var png = Path.Combine(TestData.NewDir(), "banner.png");
-        using (var p = Process.Start("ffmpeg", ["-hide_banner", "-loglevel", "error", "-nostdin", "-f", "lavfi",
-                   "-i", "testsrc=size=320x180", "-frames:v", "1", png]))
-            Assert.True(p.WaitForExit(60_000));
-        return png;
-    }
-
-    private static int FreePort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        var port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
-    }
-
-    /// <summary>A second FFmpeg listening as an RTMP server on loopback for stream key "key".</summary>
-    private sealed class RtmpReceiver : IDisposable
-    {
-        private readonly Process _proc;
-        private readonly StringBuilder _err = new();
-
-        public RtmpReceiver()
-        {
-            Url = $"rtmp://127.0.0.1:{FreePort()}/live";
-            var psi = new ProcessStartInfo("ffmpeg", ["-hide_banner", "-nostdin", "-listen", "1", "-f", "flv",
-                "-i", Url + "/key", "-c", "copy", "-f", "null", "-"]) { RedirectStandardError = true };
-            _proc = Process.Start(psi)!;
-            _proc.ErrorDataReceived += (_, e) => { lock (_err) _err.AppendLine(e.Data); };
-            _proc.BeginErrorReadLine();
-            Thread.Sleep(1000);   // a head start to listen; the streamer retries a refused start anyway
-        }
-
-        public string Url { get; }
-
-        public bool Got(string text) { lock (_err) return _err.ToString().Contains(text); }
-
-        public void Dispose()
-        {
-            try { _proc.Kill(); } catch { }
-            _proc.Dispose();
-        }
     }
 }

@@ -4,8 +4,6 @@
  * port with a copy of its data file in a temp folder.
  */
 using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text.Json.Nodes;
 using System.Web;
@@ -28,10 +26,10 @@ public sealed class PanelServerFixture : IDisposable
             .GetFiles("PanelServer.dll", SearchOption.AllDirectories).OrderByDescending(f => f.LastWriteTimeUtc).First();
         // The data file's stream server moves to a loopback port nothing listens on.
         var data = JsonNode.Parse(File.ReadAllText(Path.Combine(dll.DirectoryName!, "panel-data.json")))!;
-        data["stream_server"]!["port"] = FreePort();
+        data["stream_server"]!["port"] = TestData.FreePort();
         var dataFile = Path.Combine(TestData.NewDir(), "panel-data.json");
         File.WriteAllText(dataFile, data.ToJsonString());
-        Url = $"http://127.0.0.1:{FreePort()}";
+        Url = $"http://127.0.0.1:{TestData.FreePort()}";
         _process = Process.Start(new ProcessStartInfo("dotnet")
         {
             ArgumentList = { dll.FullName, "--urls", Url, "--data", dataFile, "--test-billing", "true" },
@@ -46,15 +44,6 @@ public sealed class PanelServerFixture : IDisposable
             try { if (http.GetAsync(Url + "/api/direct-stream/plans").Result.IsSuccessStatusCode) break; }
             catch when (DateTime.UtcNow < deadline && !_process.HasExited) { Thread.Sleep(200); }
         }
-    }
-
-    private static int FreePort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        var port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
     }
 
     /// <summary>Marks a checkout order paid, as only a test may.</summary>

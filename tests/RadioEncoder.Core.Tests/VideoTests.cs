@@ -4,8 +4,6 @@
  * through the camera stand-in (stubs/ffmpeg).
  */
 using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using RadioEncoder.Core.Audio;
 using RadioEncoder.Core.Data;
@@ -21,7 +19,7 @@ public class VideoTests
     [Fact]
     public void Banner_and_program_audio_reach_an_rtmp_receiver_then_Stop_returns_to_idle()
     {
-        using var receiver = new Receiver("key");
+        using var receiver = new RtmpReceiver("key");
         using var audio = new ProgramAudio();
         using var streamer = new VideoStreamer(audio.Ring, 44100, 2);
         Assert.Null(streamer.Start(Banner(receiver.Target)));
@@ -43,7 +41,7 @@ public class VideoTests
         var gaveUp = 0;
         streamer.GaveUp = () => Interlocked.Increment(ref gaveUp);
         // Nothing listens on a port just released, so each connection is refused.
-        var target = new VideoStreamTarget { Url = $"rtmp://127.0.0.1:{FreePort()}/live", StreamKey = "key" };
+        var target = new VideoStreamTarget { Url = $"rtmp://127.0.0.1:{TestData.FreePort()}/live", StreamKey = "key" };
         Assert.Null(streamer.Start(Banner(target)));
 
         Until(() => streamer.State == StreamState.Reconnecting, 60);
@@ -86,8 +84,8 @@ public class VideoTests
     [Fact]
     public void Two_targets_go_through_the_tee_muxer_and_the_keys_stay_out_of_the_log()
     {
-        using var first = new Receiver("secretkey1");
-        using var second = new Receiver("secretkey2");
+        using var first = new RtmpReceiver("secretkey1");
+        using var second = new RtmpReceiver("secretkey2");
         using var audio = new ProgramAudio();
         using var streamer = new VideoStreamer(audio.Ring, 44100, 2);
         var cfg = Banner(first.Target);
@@ -136,13 +134,9 @@ public class VideoTests
     /// <summary>A banner run to the target, with a small PNG made by FFmpeg.</summary>
     private static VideoStreamStartConfig Banner(VideoStreamTarget target)
     {
-        var png = Path.Combine(TestData.NewDir(), "banner.png");
-        using (var p = Process.Start("ffmpeg", ["-hide_banner", "-loglevel", "error", "-nostdin", "-f", "lavfi",
-                   "-i", "testsrc=size=320x180", "-frames:v", "1", png]))
-            Assert.True(p.WaitForExit(60_000));
         return new VideoStreamStartConfig
         {
-            Source = VideoSourceKind.Banner, BannerPath = png, Width = 640, Height = 360, VideoKbps = 800,
+            Source = VideoSourceKind.Banner, BannerPath = TestData.BannerPng(), Width = 640, Height = 360, VideoKbps = 800,
             Targets = [target],
         };
     }
@@ -157,15 +151,6 @@ public class VideoTests
         }
     }
 
-    private static int FreePort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        var port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
-    }
-
     private static string StubFfmpeg()
     {
         for (var dir = new DirectoryInfo(AppContext.BaseDirectory); dir is not null; dir = dir.Parent)
@@ -177,34 +162,6 @@ public class VideoTests
     }
 
     /// <summary>A second FFmpeg listening as an RTMP server on loopback, keeping what it prints.</summary>
-    private sealed class Receiver : IDisposable
-    {
-        private readonly Process _proc;
-        private readonly StringBuilder _err = new();
-
-        public Receiver(string key)
-        {
-            var port = FreePort();
-            Target = new VideoStreamTarget { Url = $"rtmp://127.0.0.1:{port}/live", StreamKey = key };
-            var psi = new ProcessStartInfo("ffmpeg", ["-hide_banner", "-nostdin", "-listen", "1", "-f", "flv",
-                "-i", Target.FullUrl, "-c", "copy", "-f", "null", "-"]) { RedirectStandardError = true };
-            _proc = Process.Start(psi)!;
-            _proc.ErrorDataReceived += (_, e) => { lock (_err) _err.AppendLine(e.Data); };
-            _proc.BeginErrorReadLine();
-            Thread.Sleep(1000);   // a head start to listen; the streamer retries a refused start anyway
-        }
-
-        public VideoStreamTarget Target { get; }
-
-        public bool Got(string text) { lock (_err) return _err.ToString().Contains(text); }
-
-        public void Dispose()
-        {
-            try { _proc.Kill(); } catch { }
-            _proc.Dispose();
-        }
-    }
-
     /// <summary>A 440 Hz tone written into the program audio ring in real time.</summary>
     private sealed class ProgramAudio : IDisposable
     {
@@ -229,5 +186,34 @@ public class VideoTests
         public FloatRingBuffer Ring { get; } = new(2, 44100 * 2);
 
         public void Dispose() => _cts.Cancel();
+    }
+}
+
+/// <summary>A second FFmpeg listening as an RTMP server on loopback for one stream key.</summary>
+internal sealed class RtmpReceiver : IDisposable
+{
+    private readonly Process _proc;
+    private readonly StringBuilder _err = new();
+
+    public RtmpReceiver(string key)
+    {
+        var port = TestData.FreePort();
+        Target = new VideoStreamTarget { Url = $"rtmp://127.0.0.1:{port}/live", StreamKey = key };
+        var psi = new ProcessStartInfo("ffmpeg", ["-hide_banner", "-nostdin", "-listen", "1", "-f", "flv",
+            "-i", Target.FullUrl, "-c", "copy", "-f", "null", "-"]) { RedirectStandardError = true };
+        _proc = Process.Start(psi)!;
+        _proc.ErrorDataReceived += (_, e) => { lock (_err) _err.AppendLine(e.Data); };
+        _proc.BeginErrorReadLine();
+        Thread.Sleep(1000);   // a head start to listen; the streamer retries a refused start anyway
+    }
+
+    public VideoStreamTarget Target { get; }
+
+    public bool Got(string text) { lock (_err) return _err.ToString().Contains(text); }
+
+    public void Dispose()
+    {
+        try { _proc.Kill(); } catch { }
+        _proc.Dispose();
     }
 }
