@@ -13,12 +13,6 @@ namespace RadioEncoder.Core.Tests;
 [Collection("Engine")]
 public class EngineFeatureTests
 {
-    private static void GoLive(EngineHarness h, FakeIcecast server)
-    {
-        Assert.Null(h.Engine.GoLive(EngineHarness.StationFor(server)));
-        h.PollUntil(() => h.Engine.IsLive, "going live");
-    }
-
     // ----- Save a moment, air-check -----
 
     [Fact]
@@ -28,7 +22,7 @@ public class EngineFeatureTests
         using var h = new EngineHarness(s => { s.HighlightPreSeconds = 1; s.HighlightPostSeconds = 1; });
         var e = h.Engine;
         Assert.Equal("You need to be live to save a moment.", e.SaveMoment());
-        GoLive(h, server);
+        h.GoLive(server);
 
         Assert.Null(e.SaveMoment());
         Assert.True(e.SavingMoment);
@@ -257,7 +251,7 @@ public class EngineFeatureTests
 
             Assert.Equal(12, e.BatteryLevel);
             Assert.False(e.ConsumeBatteryWarning());   // not live
-            GoLive(h, server);
+            h.GoLive(server);
             Assert.True(e.ConsumeBatteryWarning());
             Assert.False(e.ConsumeBatteryWarning());
             Assert.Contains(e.Advice, a => a.RuleId == "battery");

@@ -84,6 +84,13 @@ internal sealed class EngineHarness : IDisposable
         while (DateTime.UtcNow < until) { Tick(); Thread.Sleep(200); }
     }
 
+    /// <summary>Goes live on the fake server and polls until the stream is live.</summary>
+    public void GoLive(FakeIcecast server)
+    {
+        Assert.Null(Engine.GoLive(StationFor(server)));
+        PollUntil(() => Engine.IsLive, "going live");
+    }
+
     /// <summary>A manual station pointing at the fake server (password "hack me").</summary>
     public static Station StationFor(FakeIcecast server, string? password = "hack me") =>
         Station.CreateManual("Night Shift", new StreamConnection

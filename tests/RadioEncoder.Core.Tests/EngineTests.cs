@@ -15,12 +15,6 @@ namespace RadioEncoder.Core.Tests;
 [Collection("Engine")]
 public class EngineTests
 {
-    private static void GoLive(EngineHarness h, FakeIcecast server)
-    {
-        Assert.Null(h.Engine.GoLive(EngineHarness.StationFor(server)));
-        h.PollUntil(() => h.Engine.IsLive, "live");
-    }
-
     [Fact]
     public void GoLive_goes_live_after_the_handshake_and_EndBroadcast_closes_the_history_entry()
     {
@@ -60,7 +54,7 @@ public class EngineTests
         Assert.Empty(h.History.Entries);
         Assert.Equal(StreamState.Idle, e.StreamState);
 
-        GoLive(h, server);
+        h.GoLive(server);
         h.PollUntil(() => e.StreamBytes > 0, "audio sent");
         // A drop that is redialled keeps the broadcast's entry open and counts the reconnect.
         server.Drop();
@@ -144,7 +138,7 @@ public class EngineTests
         Assert.Equal(("Alpha", "The Band", "b"), (t[0].Title, t[0].Artist, t[1].Title));
         Assert.InRange(t[0].DurationSec ?? 0, 5.8, 6.3);
         e.Playlist.SetRepeatMode(RepeatMode.Off);
-        GoLive(h, server);
+        h.GoLive(server);
 
         e.TogglePlay();
         Assert.Same(t[0], e.NowPlaying);
@@ -194,7 +188,7 @@ public class EngineTests
         Assert.Equal("Cannot play \"broken.mp3\" (unsupported or missing file).", e.Play());
 
         Assert.Null(e.Play(e.Playlist.Tracks[1]));   // off air: no title
-        GoLive(h, server);
+        h.GoLive(server);
         Assert.Null(e.Play(e.Playlist.Tracks[1]));   // SendTitles off: no title
         h.Settings.SendTitles = true;
         e.Stop();
@@ -334,7 +328,7 @@ public class EngineTests
         h.Settings.DeadAirPlaylistId = emergency.Id;
         h.Settings.DeadAirSeconds = 2;
         h.Settings.DeadAirOn = true;
-        GoLive(h, server);
+        h.GoLive(server);
 
         h.PollUntil(() => e.DeadAirTriggered, "the guardian");
         Assert.True(e.DeadAirSilentSeconds >= 2);
@@ -358,7 +352,7 @@ public class EngineTests
         var e = h.Engine;
         e.ImportFiles([TestAudio.Tone(h.Dir, "a", 20), TestAudio.Tone(h.Dir, "b", 20)]);
         var t = e.Playlist.Tracks;
-        GoLive(h, server);
+        h.GoLive(server);
         Assert.Null(e.Play());
         h.PollFor(2);
         Assert.False(e.DeadAirTriggered);
@@ -383,7 +377,7 @@ public class EngineTests
         using var server = new FakeIcecast();
         using var h = new EngineHarness(s => { s.SafetyDelaySeconds = 3; s.DelayFillerPath = TestAudio.Tone(TestData.NewDir(), "filler", 1); });
         var e = h.Engine;
-        GoLive(h, server);
+        h.GoLive(server);
         // While the buffer warms up the listeners hear the filler, so audio reaches the server.
         h.PollUntil(() => server.AudioBytes > 8000, "filler at the server", 10);
         Assert.True(e.DelayRebuilding);

@@ -4,7 +4,6 @@
  * folder scan and reading title and artist from a tagged MP3.
  */
 using RadioEncoder.Core.Data;
-using RadioEncoder.Core.Streaming;
 
 namespace RadioEncoder.Core.Tests;
 
@@ -206,24 +205,12 @@ public class LibraryTests
     [Fact]
     public void Id3_reads_title_and_artist_and_gives_nulls_for_an_untagged_file()
     {
-        string path = Path.Combine(TestData.NewDir(), "tone.mp3");
-        using (FileStream fs = File.Create(path))
-        using (Mp3Encoder encoder = new(fs, 44100, 2, 128))
-        {
-            byte[] pcm = new byte[44100];       // a quarter second of silence
-            encoder.EncodePcm16(pcm, pcm.Length);
-        }
+        string path = TestAudio.Mp3(TestData.NewDir(), "tone", 0.25);
         Id3Tag untagged = Id3.Read(path);
         Assert.Null(untagged.Title);
         Assert.Null(untagged.Artist);
 
-        using (TagLib.File file = TagLib.File.Create(path))
-        {
-            file.Tag.Title = "Morning Song";
-            file.Tag.Performers = ["The Band"];
-            file.Save();
-        }
-        Id3Tag tag = Id3.Read(path);
+        Id3Tag tag = Id3.Read(TestAudio.Tag(path, "Morning Song", "The Band"));
         Assert.Equal(("Morning Song", "The Band"), (tag.Title, tag.Artist));
     }
 }
