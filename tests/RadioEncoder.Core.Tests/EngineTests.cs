@@ -3,8 +3,6 @@
  * music, cue and jingle decks, sweepers, the dead-air guardian and the safety delay. Audio runs in
  * real time on the stand-in devices and a fake Icecast server on 127.0.0.1 takes the stream.
  */
-using System.Net;
-using System.Net.Sockets;
 using RadioEncoder.Core.Audio;
 using RadioEncoder.Core.Data;
 using RadioEncoder.Core.Models;
@@ -86,10 +84,7 @@ public class EngineTests
         var mic = TestAudio.Tone(TestData.NewDir(), "mic", 1);
         using var h = new EngineHarness(s => s.SafetyDelaySeconds = 5, micWav: mic);
         var e = h.Engine;
-        var closed = new TcpListener(IPAddress.Loopback, 0);
-        closed.Start();
-        int deadPort = ((IPEndPoint)closed.LocalEndpoint).Port;
-        closed.Stop();
+        int deadPort = TestData.FreePort();
         e.DumpDelay();
 
         var items = (await e.RunChecklistAsync(Station.CreateManual("x", new StreamConnection { Host = "127.0.0.1", Port = deadPort })))

@@ -24,9 +24,9 @@ public class VideoTests
         using var streamer = new VideoStreamer(audio.Ring, 44100, 2);
         Assert.Null(streamer.Start(Banner(receiver.Target)));
 
-        Until(() => streamer.State == StreamState.Live, 90);
+        TestData.WaitFor(() => streamer.State == StreamState.Live, "live", 90);
         Assert.NotNull(streamer.LiveSinceUtc);
-        Until(() => receiver.Got("Video: h264") && receiver.Got("Audio: aac"), 60);
+        TestData.WaitFor(() => receiver.Got("Video: h264") && receiver.Got("Audio: aac"), "the receiver", 60);
 
         streamer.Stop();
         Assert.Equal(StreamState.Idle, streamer.State);
@@ -44,12 +44,12 @@ public class VideoTests
         var target = new VideoStreamTarget { Url = $"rtmp://127.0.0.1:{TestData.FreePort()}/live", StreamKey = "key" };
         Assert.Null(streamer.Start(Banner(target)));
 
-        Until(() => streamer.State == StreamState.Reconnecting, 60);
+        TestData.WaitFor(() => streamer.State == StreamState.Reconnecting, "a reconnect", 60);
         Assert.Equal(1, streamer.Reconnects);
-        Until(() => streamer.State == StreamState.Failed, 90);
+        TestData.WaitFor(() => streamer.State == StreamState.Failed, "the streamer to give up", 90);
         Assert.Equal(3, streamer.Reconnects);
         Assert.StartsWith("Couldn't connect to the RTMP server.", streamer.Error);
-        Until(() => gaveUp == 1, 10);
+        TestData.WaitFor(() => gaveUp == 1, "GaveUp", 10);
     }
 
     [Fact]
@@ -92,8 +92,8 @@ public class VideoTests
         cfg.Targets.Add(second.Target);
         Assert.Null(streamer.Start(cfg));
 
-        Until(() => streamer.State == StreamState.Live, 90);
-        Until(() => first.Got("Video: h264") && second.Got("Video: h264"), 60);
+        TestData.WaitFor(() => streamer.State == StreamState.Live, "live", 90);
+        TestData.WaitFor(() => first.Got("Video: h264") && second.Got("Video: h264"), "both receivers", 60);
         streamer.Stop();
 
         using var log = new StreamReader(new FileStream(VideoStreamer.LogPath, FileMode.Open,
@@ -119,14 +119,14 @@ public class VideoTests
         Assert.NotNull(preview);
         try
         {
-            Until(() => frames >= 3, 60);
+            TestData.WaitFor(() => frames >= 3, "three frames", 60);
             Assert.Same(preview, sender);
             Assert.Equal([0xFF, 0xD8], frame![..2]);
             Assert.Equal([0xFF, 0xD9], frame[^2..]);
             Assert.False(preview.HasEnded);
         }
         finally { preview.Stop(); }
-        Until(() => preview.HasEnded, 30);
+        TestData.WaitFor(() => preview.HasEnded, "the preview to end", 30);
     }
 
     // ----- helpers -----
@@ -139,16 +139,6 @@ public class VideoTests
             Source = VideoSourceKind.Banner, BannerPath = TestData.BannerPng(), Width = 640, Height = 360, VideoKbps = 800,
             Targets = [target],
         };
-    }
-
-    private static void Until(Func<bool> condition, int seconds)
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(seconds);
-        while (!condition())
-        {
-            Assert.True(DateTime.UtcNow < deadline, $"not reached within {seconds} s");
-            Thread.Sleep(100);
-        }
     }
 
     private static string StubFfmpeg()
