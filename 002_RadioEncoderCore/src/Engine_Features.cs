@@ -365,7 +365,7 @@ public partial class Engine
         // code as a general failure.
         if (rc != 0) return rc == -2 ? $"Cannot write to {path}" : "Recorder failed to start";
         RecordPath = path; Recording = true;
-        // Links the file to the open broadcast entry; FinishEntry also falls back to RecordPath.
+        // Links the file to the open broadcast entry.
         if (_entry is not null) _entry.RecordingPath = path;
         return null;
     }

@@ -47,8 +47,8 @@ public partial class Engine
             _lastBytes = bytes;
             _lastRateAt = now;
         }
-        // Only the change from live to stopped or failed closes the history entry, and it does so
-        // once.
+        // The change from live to stopped or failed closes the history entry, and it does so once;
+        // an attempt that fails before it is ever live closes it with the failure too.
         if (st == StreamState.Live && !_wasLive)
         {
             // Show just went live.
@@ -60,6 +60,7 @@ public partial class Engine
             _wasLive = false;
             FinishEntry(st == StreamState.Failed ? se : "Ended");
         }
+        else if (st == StreamState.Failed) FinishEntry(se);
         // Keeps the open history entry's totals current between GoLive and FinishEntry.
         if (_entry is not null)
         {

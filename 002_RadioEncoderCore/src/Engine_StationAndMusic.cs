@@ -174,6 +174,8 @@ public partial class Engine
         LiveStation = station;
         // Manual stations log no station id.
         _entry = _history.Begin(station.Name, _settings.BitrateKbps, station.Manual ? null : station.Id);
+        // An air-check already running belongs to this broadcast too.
+        if (Audio.Recording) _entry.RecordingPath = RecordPath;
         // Resets the uplink-rate window so the first rate is measured from this broadcast's start.
         _lastBytes = 0; _lastRateAt = DateTimeOffset.Now;
         // Set at once so the UI shows the connecting state before the next Poll.
@@ -241,15 +243,14 @@ public partial class Engine
 
     private void FinishEntry(string reason)
     {
-        // Returns on null, so a call after the entry has closed does nothing. A recording path set
-        // by StartRecording takes precedence; RecordPath fills it only when none was set.
+        // Returns on null, so a call after the entry has closed does nothing. The recording path is
+        // set by GoLive and StartRecording, so only this broadcast's air-check is named.
         var entry = _entry;
         if (entry is null) return;
         entry.EndedAt = DateTimeOffset.Now;
         entry.Bytes = StreamBytes;
         entry.Reconnects = Reconnects;
         entry.EndReason = reason;
-        entry.RecordingPath ??= RecordPath;
         _history.Touch();
         _entry = null;
     }

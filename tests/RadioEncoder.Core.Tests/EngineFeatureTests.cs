@@ -43,6 +43,10 @@ public class EngineFeatureTests
         var entry = Assert.Single(h.History.Entries);
         Assert.Equal(e.RecordPath, entry.RecordingPath);
         Assert.True(new FileInfo(entry.RecordingPath!).Length > 8000);
+        // The next show, without an air-check, names none.
+        h.GoLive(server);
+        e.EndBroadcast();
+        Assert.Null(h.History.Entries[0].RecordingPath);
 
         h.Settings.HighlightOn = false;
         Assert.Equal("Turn on Save Moment in Automation settings first.", e.SaveMoment());

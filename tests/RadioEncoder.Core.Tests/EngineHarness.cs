@@ -9,6 +9,7 @@
  * SecureStore).
  */
 using System.Collections.Concurrent;
+using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -131,14 +132,14 @@ internal static class TestAudio
         return path;
     }
 
-    /// <summary>Writes title and artist tags into a WAV or MP3 file (TagLib#); returns the path.</summary>
+    /// <summary>A copy of a WAV or MP3 file tagged with title and artist by FFmpeg's -metadata; returns its path.</summary>
     public static string Tag(string path, string title, string artist)
     {
-        using var file = TagLib.File.Create(path);
-        file.Tag.Title = title;
-        file.Tag.Performers = [artist];
-        file.Save();
-        return path;
+        var tagged = Path.Combine(Path.GetDirectoryName(path)!, "tagged-" + Path.GetFileName(path));
+        using (var p = Process.Start("ffmpeg", ["-hide_banner", "-loglevel", "error", "-nostdin", "-i", path, "-c", "copy",
+                   "-metadata", "title=" + title, "-metadata", "artist=" + artist, tagged]))
+            Assert.True(p.WaitForExit(60_000));
+        return tagged;
     }
 }
 

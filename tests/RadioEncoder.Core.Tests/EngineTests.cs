@@ -68,14 +68,21 @@ public class EngineTests
         Assert.NotNull(entry.EndedAt);
         Assert.True(entry.Bytes > 0);
 
-        // A panel station's broadcast keeps its station id.
+        // An attempt refused before it is ever live closes its own entry with the failure.
+        Assert.Null(e.GoLive(EngineHarness.StationFor(server)));
+        h.PollUntil(() => h.History.Entries[0].EndedAt is not null, "the refused attempt's entry to close");
+        Assert.Equal((2, "Server rejected the username or password"), (h.History.Entries.Count, h.History.Entries[0].EndReason));
+
+        // A panel station's broadcast keeps its station id, and the last run's failure does not close it.
         var panel = EngineHarness.StationFor(server);
         panel.Manual = false;
         panel.Id = 7;
         server.SourceReply = "HTTP/1.0 200 OK";
         Assert.Null(e.GoLive(panel));
+        h.PollUntil(() => e.IsLive, "live");
+        Assert.Null(h.History.Entries[0].EndedAt);
         e.EndBroadcast();
-        Assert.Equal(7, h.History.Entries[0].StationId);
+        Assert.Equal((3, 7, "Ended by presenter"), (h.History.Entries.Count, h.History.Entries[0].StationId, h.History.Entries[0].EndReason));
     }
 
     [Fact]

@@ -10,5 +10,5 @@ public static class AppPaths
 {
     /// <summary>The per-user data folder, read anew on each call.</summary>
     public static string DataDir =>
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "RadioEncoder");
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "RadioEncoder");
 }

@@ -1,6 +1,7 @@
 /*
  * Reads a music file's title and artist from its tags (ID3 in MP3 files, and the matching tags of
- * the other formats) through TagLib#. A file without them, or one TagLib# cannot read, gives nulls,
+ * the other formats) through TagLib#; the artist falls back to the album artists, where TagLib# puts
+ * a WAV's RIFF INFO artist. A file without them, or one TagLib# cannot read, gives nulls,
  * and the caller falls back to the file name.
  */
 namespace RadioEncoder.Core.Data;
@@ -16,7 +17,7 @@ public static class Id3
         try
         {
             using TagLib.File file = TagLib.File.Create(path);
-            return new Id3Tag(Blank(file.Tag.Title), Blank(file.Tag.JoinedPerformers));
+            return new Id3Tag(Blank(file.Tag.Title), Blank(file.Tag.JoinedPerformers) ?? Blank(file.Tag.JoinedAlbumArtists));
         }
         catch
         {

@@ -16,7 +16,10 @@ namespace RadioEncoder.Core.Data;
 /// <summary>Account + selected station.</summary>
 public partial class Session : ObservableObject
 {
-    [ObservableProperty] private string baseUrl = "https://radiohost.panel.example";
+    /// <summary>The panel address until a sign-in stores another; RADIOENCODER_PANEL_URL overrides the built-in one.</summary>
+    private static string DefaultBaseUrl => Environment.GetEnvironmentVariable("RADIOENCODER_PANEL_URL") is { Length: > 0 } url ? url : "https://radiohost.panel.example";
+
+    [ObservableProperty] private string baseUrl = DefaultBaseUrl;
     [ObservableProperty, NotifyPropertyChangedFor(nameof(SignedIn), nameof(IsOnboarded))] private string? token;
     [ObservableProperty] private AppUser? user;
     [ObservableProperty, NotifyPropertyChangedFor(nameof(AllStations), nameof(Selected), nameof(HasAnyStation))]
@@ -70,7 +73,7 @@ public partial class Session : ObservableObject
         try
         {
             Token = SecureStore.Get("token");
-            BaseUrl = SecureStore.Get("base_url") ?? "https://radiohost.panel.example";
+            BaseUrl = SecureStore.Get("base_url") ?? DefaultBaseUrl;
             var u = SecureStore.Get("user");
             if (u is not null) User = JsonSerializer.Deserialize<AppUser>(u);
             var s = SecureStore.Get("stations");
@@ -100,7 +103,7 @@ public partial class Session : ObservableObject
     {
         // A blank or whitespace-only override falls back to the default address.
         var b = (baseUrl ?? BaseUrl).Trim();
-        if (b.Length == 0) b = "https://radiohost.panel.example";
+        if (b.Length == 0) b = DefaultBaseUrl;
         var api = new PanelApi(b);
         // If login throws, nothing below runs, so the existing session stays as it was.
         var r = await api.LoginAsync(login, password, code, DeviceLabel(), ct);

@@ -89,6 +89,8 @@ public sealed class StreamClient : IDisposable
     {
         // Cancels any previous run and closes its socket before the new config is taken.
         Stop();
+        // Connecting at once, so no caller reads the last run's Failed as this run's.
+        SetState(StreamState.Connecting);
         _cfg = cfg;
         _runCts = new CancellationTokenSource();
         Reconnects = 0;
