@@ -147,10 +147,11 @@ public partial class MainWindow : Window
         // The deck adapts its columns to the window width — see ApplyDeckLayout.
         DeckScroll.SizeChanged += (_, _) => ApplyDeckLayout();
 
-        // Reports focus gain and loss together with whether the broadcast is on air, so the
-        // container's Lock gets both pieces of state on every change.
-        Activated += (_, _) => container.Lock.OnActivationChanged(true, container.Engine.IsOnAir);
-        Deactivated += (_, _) => container.Lock.OnActivationChanged(false, container.Engine.IsOnAir);
+        // Reports the program's focus gain and loss together with whether the broadcast is on air, so
+        // the container's Lock gets both pieces of state on every change; the program's own dialogs
+        // and tool windows taking focus from the deck don't count.
+        Application.Current.Activated += (_, _) => container.Lock.OnActivationChanged(true, container.Engine.IsOnAir);
+        Application.Current.Deactivated += (_, _) => container.Lock.OnActivationChanged(false, container.Engine.IsOnAir);
 
         // All three timers tick on the UI thread, so their handlers can touch controls directly.
         _pollTimer.Tick += (_, _) => Poll();

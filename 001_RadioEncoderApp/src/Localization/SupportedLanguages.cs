@@ -7,7 +7,7 @@ namespace RadioEncoder.App.Localization;
 /// <summary>One entry of the language picker.</summary>
 public sealed class LanguageOption(string? tag, string? nativeName)
 {
-    /// <summary>The culture name stored as Settings.Language; null for the system default.</summary>
+    /// <summary>The culture name stored as Settings.Language; empty for the system default.</summary>
     public string? Tag { get; } = tag;
 
     /// <summary>The language's own name; the system default is named in the current language.</summary>
@@ -17,7 +17,7 @@ public sealed class LanguageOption(string? tag, string? nativeName)
 /// <summary>The languages with a string table (Strings.resx, Strings.de.resx).</summary>
 public static class SupportedLanguages
 {
-    public static LanguageOption SystemDefault { get; } = new(null, null);
+    public static LanguageOption SystemDefault { get; } = new("", null);
 
     public static IReadOnlyList<LanguageOption> All { get; } =
     [

@@ -35,13 +35,13 @@ public partial class LanguageWindow : Window
     {
         LanguageList.Children.Clear();
 
-        // Until a language has been picked, nothing matches and the
-        // checkmark falls through to no stored tag.
+        // Until a language has been picked, nothing matches and no
+        // row shows the checkmark.
         var picked = _container.Settings.LanguagePicked ? _container.Settings.Language : null;
 
         foreach (var option in new[] { SupportedLanguages.SystemDefault }.Concat(SupportedLanguages.All))
         {
-            // When picked is null, an option counts as selected only if its own Tag is also null.
+            // When picked is null, no option counts as selected; System default's Tag is empty.
             var selected = picked == option.Tag;
             var row = new Border
             {

@@ -6,10 +6,12 @@
  * The language button opens LanguageWindow, and the lock section sets, changes or removes the app
  * lock's PIN.
  */
+using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
 using RadioEncoder.App.Localization;
 using RadioEncoder.Core.Audio;
+using RadioEncoder.Core.Data;
 
 namespace RadioEncoder.App.Windows;
 
@@ -58,8 +60,15 @@ public partial class SettingsWindow : Window
         _container.Settings.PlaybackDeviceIndex = playback;
     }
 
-    private void Language_Click(object sender, RoutedEventArgs e) =>
-        new LanguageWindow(_container) { Owner = this }.ShowDialog();
+    /// <summary>The picker only sets the language, so it is closed once one is picked, as the start closes it.</summary>
+    private void Language_Click(object sender, RoutedEventArgs e)
+    {
+        var picker = new LanguageWindow(_container) { Owner = this };
+        PropertyChangedEventHandler close = (_, args) => { if (args.PropertyName == nameof(AppSettings.Language)) picker.Close(); };
+        _container.Settings.PropertyChanged += close;
+        picker.ShowDialog();
+        _container.Settings.PropertyChanged -= close;
+    }
 
     /// <summary>
     /// The lock screen's keypad takes four to six digits, so only such a PIN is accepted here.

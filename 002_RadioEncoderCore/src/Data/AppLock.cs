@@ -62,7 +62,7 @@ public partial class AppLock : ObservableObject
         return false;
     }
 
-    /// <summary>Locks when the window is deactivated while on air and a PIN is set.</summary>
+    /// <summary>Locks when the program is deactivated while on air and a PIN is set.</summary>
     public void OnActivationChanged(bool activated, bool onAir)
     {
         if (!activated && onAir && Enabled) IsLocked = true;
