@@ -9,7 +9,6 @@
  * SecureStore).
  */
 using System.Collections.Concurrent;
-using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -136,9 +135,7 @@ internal static class TestAudio
     public static string Tag(string path, string title, string artist)
     {
         var tagged = Path.Combine(Path.GetDirectoryName(path)!, "tagged-" + Path.GetFileName(path));
-        using (var p = Process.Start("ffmpeg", ["-hide_banner", "-loglevel", "error", "-nostdin", "-i", path, "-c", "copy",
-                   "-metadata", "title=" + title, "-metadata", "artist=" + artist, tagged]))
-            Assert.True(p.WaitForExit(60_000));
+        TestData.Ffmpeg("-i", path, "-c", "copy", "-metadata", "title=" + title, "-metadata", "artist=" + artist, tagged);
         return tagged;
     }
 }

@@ -6,7 +6,6 @@
  * The language button opens LanguageWindow, and the lock section sets, changes or removes the app
  * lock's PIN.
  */
-using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
 using RadioEncoder.App.Localization;
@@ -61,14 +60,8 @@ public partial class SettingsWindow : Window
     }
 
     /// <summary>The picker only sets the language, so it is closed once one is picked, as the start closes it.</summary>
-    private void Language_Click(object sender, RoutedEventArgs e)
-    {
-        var picker = new LanguageWindow(_container) { Owner = this };
-        PropertyChangedEventHandler close = (_, args) => { if (args.PropertyName == nameof(AppSettings.Language)) picker.Close(); };
-        _container.Settings.PropertyChanged += close;
-        picker.ShowDialog();
-        _container.Settings.PropertyChanged -= close;
-    }
+    private void Language_Click(object sender, RoutedEventArgs e) =>
+        App.ShowUntil(_container.Settings, new LanguageWindow(_container) { Owner = this }, nameof(AppSettings.Language), () => true);
 
     /// <summary>
     /// The lock screen's keypad takes four to six digits, so only such a PIN is accepted here.
