@@ -436,10 +436,11 @@ public sealed class AudioEngine : IDisposable
     private bool OpenOutput()
     {
         CloseOutput();
+        WasapiOut? output = null;
         try
         {
             var dev = ResolveDevice(false, _selectedPlaybackIndex);
-            var output = dev is not null
+            output = dev is not null
                 ? new WasapiOut(dev, AudioClientShareMode.Shared, true, 40)
                 : new WasapiOut(AudioClientShareMode.Shared, 40);
             output.PlaybackStopped += (s, e) =>
@@ -460,6 +461,7 @@ public sealed class AudioEngine : IDisposable
         catch (Exception ex)
         {
             AudioError = "No audio output device (" + ex.Message + ")";
+            output?.Dispose();
             return false;
         }
     }
@@ -641,12 +643,14 @@ public sealed class AudioEngine : IDisposable
 
     /// <summary>
     /// Sets EncoderActive on every call, but starts a new worker only when none is running, with a
-    /// reset encoder ring and a new token. A second caller reuses the running loop.
+    /// reset encoder ring and a new token. A second caller reuses the running loop; one that was
+    /// cancelled is let finish first, so it cannot dispose the new worker's encoder.
     /// </summary>
     private void EnsureWorker()
     {
         Mixer.EncoderActive = true;
-        if (_workerTask is { IsCompleted: false }) return;
+        if (_workerTask is { IsCompleted: false } && !_workerCts!.IsCancellationRequested) return;
+        _workerTask?.Wait();
         Mixer.EncoderRing.Reset();
         _workerCts = new CancellationTokenSource();
         _workerTask = Task.Run(() => WorkerLoopAsync(_workerCts.Token));
