@@ -43,6 +43,9 @@ public class BuildingBlocksTests
         Assert.Equal(0.03, old.DuckLevel);
         Assert.Equal(VideoQualityPreset.Auto, old.VideoQuality);
         Assert.Equal(192, old.BitrateKbps);
+        // Settings the old file lacks keep their defaults.
+        Assert.True(old.AdvisorOn && old.ChecklistBeforeLive);
+        Assert.Equal(-1, old.CaptureDeviceIndex);
 
         old.SendTitles = !old.SendTitles;
         var reread = new AppSettings(path);

@@ -153,10 +153,6 @@ public partial class AppSettings : ObservableObject
 
     // Optional second platform for the same stream, off by default.
     [ObservableProperty] private bool videoDualPlatform;
-    /// <summary>
-    /// The field defaults to Facebook, but the Dto property has no initializer, so a file without
-    /// this key loads the enum's zero value instead.
-    /// </summary>
     [ObservableProperty] private VideoPlatform videoPlatform2 = VideoPlatform.Facebook;
     [ObservableProperty] private string videoRtmpUrl2 = "";
     [ObservableProperty] private string videoStreamKey2 = "";
@@ -211,9 +207,9 @@ public partial class AppSettings : ObservableObject
             // written until the first change.
             if (File.Exists(_path))
             {
-                // Properties absent from the file keep the Dto's own defaults (zero, false, "" or
-                // an empty list), not this class's initializers, and Apply copies those across. A
-                // JSON literal null yields null, which the next line skips.
+                // Properties absent from the file keep the Dto's own defaults, which are this
+                // class's initializers, and Apply copies those across. A JSON literal null yields
+                // null, which the next line skips.
                 var dto = JsonSerializer.Deserialize<Dto>(File.ReadAllText(_path));
                 if (dto is not null) Apply(dto);
             }
@@ -427,8 +423,8 @@ public partial class AppSettings : ObservableObject
 
     /// <summary>
     /// A flat mirror of the settings whose property names are the JSON keys, so renaming one makes
-    /// older files lose that value. Adding a setting needs a field above, a property here, and a
-    /// line in both Apply and Save.
+    /// older files lose that value. Adding a setting needs a field above, a property here with the
+    /// same default, and a line in both Apply and Save.
     /// </summary>
     private sealed class Dto
     {
@@ -436,76 +432,76 @@ public partial class AppSettings : ObservableObject
         /// Absent in older files, so it reads as 0 and drives Apply's migrations.
         /// </summary>
         public int Version { get; set; }
-        public int BitrateKbps { get; set; }
-        public bool SendTitles { get; set; }
-        public bool ReconnectAutomatically { get; set; }
-        public double DuckLevel { get; set; }
-        public int DuckAttackMs { get; set; }
-        public int DuckReleaseMs { get; set; }
+        public int BitrateKbps { get; set; } = 128;
+        public bool SendTitles { get; set; } = true;
+        public bool ReconnectAutomatically { get; set; } = true;
+        public double DuckLevel { get; set; } = DefaultDuckLevel;
+        public int DuckAttackMs { get; set; } = 120;
+        public int DuckReleaseMs { get; set; } = 700;
         public bool PttHoldMode { get; set; }
-        public double MicGain { get; set; }
+        public double MicGain { get; set; } = 1.0;
         public bool GateOn { get; set; }
-        public double GateThresholdDb { get; set; }
-        public bool CompressorOn { get; set; }
-        public double CompThresholdDb { get; set; }
-        public double CompRatio { get; set; }
-        public double CompMakeupDb { get; set; }
+        public double GateThresholdDb { get; set; } = -45;
+        public bool CompressorOn { get; set; } = true;
+        public double CompThresholdDb { get; set; } = -18;
+        public double CompRatio { get; set; } = 3;
+        public double CompMakeupDb { get; set; } = 4;
         public bool EqOn { get; set; }
-        public double EqHpHz { get; set; }
+        public double EqHpHz { get; set; } = 80;
         public double EqLowDb { get; set; }
         public double EqMidDb { get; set; }
-        public double EqMidHz { get; set; }
+        public double EqMidHz { get; set; } = 3000;
         public double EqHighDb { get; set; }
-        public bool LimiterOn { get; set; }
-        public double LimiterCeilingDb { get; set; }
+        public bool LimiterOn { get; set; } = true;
+        public double LimiterCeilingDb { get; set; } = -1;
         public bool AutoTalkOn { get; set; }
-        public double AutoTalkThresholdDb { get; set; }
-        public int AutoTalkHoldMs { get; set; }
-        public string VoicePresetId { get; set; } = "";
-        public double MusicGain { get; set; }
-        public double SystemGain { get; set; }
-        public double CrossfadeSeconds { get; set; }
+        public double AutoTalkThresholdDb { get; set; } = -35;
+        public int AutoTalkHoldMs { get; set; } = 600;
+        public string VoicePresetId { get; set; } = "natural";
+        public double MusicGain { get; set; } = 1.0;
+        public double SystemGain { get; set; } = 1.0;
+        public double CrossfadeSeconds { get; set; } = 2;
         public bool MonitorOn { get; set; }
-        public double MonitorVolume { get; set; }
+        public double MonitorVolume { get; set; } = 0.8;
         public bool MonitorMic { get; set; }
         /// <summary>
         /// Enum-typed properties are stored as their numeric values, so reordering or inserting
         /// members of AppThemeMode, VideoSourceKind, VideoQualityPreset or VideoPlatform changes
         /// what existing files mean.
         /// </summary>
-        public AppThemeMode ThemeMode { get; set; }
-        public bool KeepScreenOn { get; set; }
-        public bool BatteryWarnings { get; set; }
-        public int CaptureDeviceIndex { get; set; }
-        public int PlaybackDeviceIndex { get; set; }
+        public AppThemeMode ThemeMode { get; set; } = AppThemeMode.Dark;
+        public bool KeepScreenOn { get; set; } = true;
+        public bool BatteryWarnings { get; set; } = true;
+        public int CaptureDeviceIndex { get; set; } = -1;
+        public int PlaybackDeviceIndex { get; set; } = -1;
         /// <summary>
         /// Starts empty rather than with six slots, so a file without this key fails Apply's count
         /// check and the six-slot default from the field initializer stays.
         /// </summary>
         public System.Collections.Generic.List<string> JinglePads { get; set; } = new();
-        public bool JinglesDuck { get; set; }
+        public bool JinglesDuck { get; set; } = true;
         public bool DeadAirOn { get; set; }
-        public int DeadAirSeconds { get; set; }
-        public int DeadAirJinglePad { get; set; }
+        public int DeadAirSeconds { get; set; } = 8;
+        public int DeadAirJinglePad { get; set; } = -1;
         public string DeadAirPlaylistId { get; set; } = "";
         public int SafetyDelaySeconds { get; set; }
         public string DelayFillerPath { get; set; } = "";
-        public bool HighlightOn { get; set; }
-        public int HighlightPreSeconds { get; set; }
-        public int HighlightPostSeconds { get; set; }
+        public bool HighlightOn { get; set; } = true;
+        public int HighlightPreSeconds { get; set; } = 30;
+        public int HighlightPostSeconds { get; set; } = 60;
         public bool AdaptiveBitrateOn { get; set; }
-        public bool AdvisorOn { get; set; }
-        public bool ChecklistBeforeLive { get; set; }
-        public VideoSourceKind VideoSource { get; set; }
+        public bool AdvisorOn { get; set; } = true;
+        public bool ChecklistBeforeLive { get; set; } = true;
+        public VideoSourceKind VideoSource { get; set; } = VideoSourceKind.Banner;
         public string VideoCameraName { get; set; } = "";
         public string VideoBannerPath { get; set; } = "";
-        public VideoQualityPreset VideoQuality { get; set; }
-        public bool VideoShowOnDeck { get; set; }
+        public VideoQualityPreset VideoQuality { get; set; } = VideoQualityPreset.Auto;
+        public bool VideoShowOnDeck { get; set; } = true;
         public VideoPlatform VideoPlatform { get; set; }
         public string VideoRtmpUrl { get; set; } = "";
         public string VideoStreamKey { get; set; } = "";
         public bool VideoDualPlatform { get; set; }
-        public VideoPlatform VideoPlatform2 { get; set; }
+        public VideoPlatform VideoPlatform2 { get; set; } = VideoPlatform.Facebook;
         public string VideoRtmpUrl2 { get; set; } = "";
         public string VideoStreamKey2 { get; set; } = "";
         public bool TourSeen { get; set; }
