@@ -1,8 +1,8 @@
 /*
  * Keeps string secrets in one DPAPI-encrypted JSON map on disk, mirrored by an in-memory
  * dictionary. Every public call goes through Load, which decrypts the file only on the first call.
- * Set and Remove change the map under Gate, and then Persist re-encrypts and rewrites the whole
- * file.
+ * Get reads the map under Gate; Set and Remove change it under Gate, and then Persist re-encrypts
+ * and rewrites the whole file.
  */
 using System.Text;
 using System.Text.Json;
@@ -86,7 +86,11 @@ public static class SecureStore
     /// <summary>
     /// Returns null for a key that was never set or was removed.
     /// </summary>
-    public static string? Get(string key) => Load().GetValueOrDefault(key);
+    public static string? Get(string key)
+    {
+        Dictionary<string, string> cache = Load();
+        using (Gate.EnterScope()) return cache.GetValueOrDefault(key);
+    }
 
     public static void Set(string key, string value)
     {

@@ -2,7 +2,8 @@
  * Keeps named groups of station-ID clips, each with its own play interval, mode and on/off flag,
  * as a JSON list in a single file. Create and Delete assign a new list, and Edit raises the change
  * by hand, so bindings refresh after every change. Each change is written to the file at once.
- * Load and Save swallow every error, so a missing or unreadable file never stops the app.
+ * Load and Save swallow every error, so a missing or unreadable file never stops the app; a file
+ * that Load could not read is not saved over.
  */
 using System.Text.Json;
 using CommunityToolkit.Mvvm.ComponentModel;
@@ -26,6 +27,8 @@ public partial class SweeperLibrary : ObservableObject
 {
     private readonly string _path;
     [ObservableProperty] private List<Sweeper> sweepers = new();
+    /// <summary>Set when the file exists but could not be read, so Save keeps its sweepers.</summary>
+    private bool _unreadable;
 
     public SweeperLibrary(string? path = null) => _path = path ?? Path.Combine(AppPaths.DataDir, "sweepers.json");
 
@@ -37,11 +40,12 @@ public partial class SweeperLibrary : ObservableObject
             if (File.Exists(_path))
                 Sweepers = JsonSerializer.Deserialize<List<Sweeper>>(File.ReadAllText(_path)) ?? new();
         }
-        catch { }
+        catch { _unreadable = true; }
     }
 
     private void Save()
     {
+        if (_unreadable) return;
         try
         {
             Directory.CreateDirectory(Path.GetDirectoryName(_path)!);

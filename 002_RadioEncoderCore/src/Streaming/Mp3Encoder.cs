@@ -105,8 +105,12 @@ public sealed class Mp3Encoder : IDisposable
         // Writes out frames still buffered inside LAME; zeroing the handle after closing makes a
         // second Dispose return at once.
         int n = NativeLame.lame_encode_flush(_gfp, tmp, tmp.Length);
-        if (n > 0) _output.Write(tmp, 0, n);
-        NativeLame.lame_close(_gfp);
-        _gfp = nint.Zero;
+        // A failing output still lets LAME's handle go before the error reaches the caller.
+        try { if (n > 0) _output.Write(tmp, 0, n); }
+        finally
+        {
+            NativeLame.lame_close(_gfp);
+            _gfp = nint.Zero;
+        }
     }
 }

@@ -294,7 +294,7 @@ public sealed class StreamClient : IDisposable
     /// <summary>Connects, completes the source handshake and waits for the server's verdict.</summary>
     private async Task<(bool Ok, bool Fatal, string Reason)> TryHandshakeAsync(StreamConfig cfg, CancellationToken ct)
     {
-        TcpClient tcp;
+        TcpClient? tcp = null;
         try
         {
             tcp = new TcpClient();
@@ -306,6 +306,7 @@ public sealed class StreamClient : IDisposable
         }
         catch (Exception)
         {
+            tcp?.Dispose();
             return (false, false, $"Cannot reach {cfg.Host}:{cfg.Port}. Check the server address and port.");
         }
         // Small header and audio writes go out at once instead of being coalesced.
