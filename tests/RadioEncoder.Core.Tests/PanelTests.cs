@@ -180,6 +180,13 @@ public class PanelTests(PanelServerFixture server) : IClassFixture<PanelServerFi
         Assert.True(done.AssetId > 0);
         Assert.Equal(1, (await api.FoldersAsync(1)).Folders.Single(f => f.Id == interviews.Id).Count);
         Assert.Equal(interviews.Id, uploader.LastFolderFor(harbour)!.Id);
+        // Through the shared client, an upload may run past the 20 seconds a plain request gets.
+        bool slept = false;
+        var slow = await api.UploadRecordingAsync(1, file, onProgress: (sent, total) =>
+        {
+            if (sent == total && !slept) { slept = true; Thread.Sleep(21_000); }
+        });
+        Assert.True(slept && slow["id"] is not null);
 
         // No folder: the panel files it in its default folder. A station without upload rights refuses.
         await uploader.UploadAsync(session, harbour, file);

@@ -22,15 +22,16 @@ public sealed class PanelApi
 
     private static readonly JsonSerializerOptions JsonOptions = new() { PropertyNameCaseInsensitive = true };
 
-    // One HttpClient for the whole process (sockets are expensive).
+    // One HttpClient for the whole process (sockets are expensive). It has no Timeout of its own:
+    // SendAsync limits each request, to DefaultTimeout unless the request gives its own.
     private static readonly HttpClient SharedClient = new()
     {
-        Timeout = TimeSpan.FromSeconds(20),
+        Timeout = Timeout.InfiniteTimeSpan,
     };
+    private static readonly TimeSpan DefaultTimeout = TimeSpan.FromSeconds(20);
 
     /// <summary>
-    /// Either the client given to the constructor or the process-wide SharedClient with its
-    /// 20-second Timeout.
+    /// Either the client given to the constructor or the process-wide SharedClient.
     /// </summary>
     private readonly HttpClient _client;
 
@@ -431,22 +432,20 @@ public sealed class PanelApi
     }
 
     /// <summary>
-    /// Requests without a timeout use only the caller's token and the client's own Timeout.
+    /// Requests without a timeout get DefaultTimeout; a client given to the constructor also keeps
+    /// its own Timeout.
     /// </summary>
     private async Task<HttpResponseMessage> SendAsync(
         HttpRequestMessage req, CancellationToken ct, TimeSpan? timeout = null)
     {
-        // A linked source is created only when a timeout is given; it is cancelled either by the
-        // caller or after the timeout.
-        using var cts = timeout is not null
-            ? CancellationTokenSource.CreateLinkedTokenSource(ct)
-            : null;
+        // The linked source is cancelled either by the caller or after the timeout.
+        using var cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
         try
         {
-            if (timeout is not null) cts!.CancelAfter(timeout.Value);
+            cts.CancelAfter(timeout ?? DefaultTimeout);
             // The response is returned whatever its status; checking the status is left to
             // DecodeAsync.
-            return await _client.SendAsync(req, cts?.Token ?? ct);
+            return await _client.SendAsync(req, cts.Token);
         }
         catch (OperationCanceledException) when (!ct.IsCancellationRequested)
         {
