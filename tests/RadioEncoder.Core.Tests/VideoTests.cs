@@ -1,7 +1,7 @@
 /*
- * The video stream through real FFmpeg: a banner with program audio to a local RTMP receiver, a
- * target that refuses, Start's checks, two targets through the tee muxer, and the camera helpers
- * through the camera stand-in (stubs/ffmpeg).
+ * The video stream through real FFmpeg: a banner with mono program audio to a local RTMP receiver
+ * after a start stopped in its reconnect wait, a target that refuses, Start's checks, two targets
+ * through the tee muxer, and the camera helpers through the camera stand-in (stubs/ffmpeg).
  */
 using System.Diagnostics;
 using System.Text;
@@ -20,13 +20,21 @@ public class VideoTests
     public void Banner_and_program_audio_reach_an_rtmp_receiver_then_Stop_returns_to_idle()
     {
         using var receiver = new RtmpReceiver("key");
-        using var audio = new ProgramAudio();
-        using var streamer = new VideoStreamer(audio.Ring, 44100, 2);
+        using var audio = new ProgramAudio(channels: 1);
+        using var streamer = new VideoStreamer(audio.Ring, 44100, 1);
+        // A start stopped while it waits to reconnect to a refusing target launches nothing later.
+        var refusing = new VideoStreamTarget { Url = $"rtmp://127.0.0.1:{TestData.FreePort()}/live", StreamKey = "key" };
+        Assert.Null(streamer.Start(Banner(refusing)));
+        TestData.WaitFor(() => streamer.State == StreamState.Reconnecting, "a reconnect", 60);
+        streamer.Stop();
         Assert.Null(streamer.Start(Banner(receiver.Target)));
 
         TestData.WaitFor(() => streamer.State == StreamState.Live, "live", 90);
         Assert.NotNull(streamer.LiveSinceUtc);
         TestData.WaitFor(() => receiver.Got("Video: h264") && receiver.Got("Audio: aac"), "the receiver", 60);
+        Assert.True(receiver.Got("Hz, mono"));
+        Thread.Sleep(3000);
+        Assert.Equal((StreamState.Live, 0), (streamer.State, streamer.Reconnects));
 
         streamer.Stop();
         Assert.Equal(StreamState.Idle, streamer.State);
@@ -157,23 +165,25 @@ public class VideoTests
     {
         private readonly CancellationTokenSource _cts = new();
 
-        public ProgramAudio()
+        public ProgramAudio(int channels = 2)
         {
+            Ring = new(channels, 44100 * 2);
             _ = Task.Run(async () =>
             {
-                var block = new float[2205 * 2];
+                var block = new float[2205 * channels];
                 var n = 0L;
                 while (!_cts.IsCancellationRequested)
                 {
-                    for (var i = 0; i < 2205; i++, n++)
-                        block[i * 2] = block[i * 2 + 1] = (float)Math.Sin(2 * Math.PI * 440 * n / 44100) * 0.3f;
+                    for (var i = 0; i < block.Length; i++)
+                        block[i] = (float)Math.Sin(2 * Math.PI * 440 * (n + i / channels) / 44100) * 0.3f;
+                    n += 2205;
                     Ring.Write(block);
                     await Task.Delay(50);
                 }
             });
         }
 
-        public FloatRingBuffer Ring { get; } = new(2, 44100 * 2);
+        public FloatRingBuffer Ring { get; }
 
         public void Dispose() => _cts.Cancel();
     }

@@ -119,8 +119,8 @@ public sealed class VideoStreamer : IDisposable
     public event Action<byte[]>? PreviewFrame;
 
     /// <summary>
-    /// Used only to size the 50 ms blocks in FeedAudioAsync; the FFmpeg audio input format is
-    /// written out separately in BuildArgs.
+    /// They size the 50 ms blocks in FeedAudioAsync and give FFmpeg its audio input format in
+    /// BuildArgs.
     /// </summary>
     private readonly int _sampleRate;
     private readonly int _channels;
@@ -358,9 +358,9 @@ public sealed class VideoStreamer : IDisposable
             // FFmpeg how often to re-encode something that only ever existed at t=0.
             a.AddRange(["-loop", "1", "-framerate", "30", "-i", cfg.BannerPath]);
         }
-        // This becomes input 1: raw signed 16-bit little-endian stereo at 44.1 kHz read from
-        // stdin, the same layout FeedAudioAsync writes.
-        a.AddRange(["-f", "s16le", "-ar", "44100", "-ac", "2", "-i", "pipe:0"]);
+        // This becomes input 1: raw signed 16-bit little-endian samples at the ring's rate and
+        // channel count read from stdin, the same layout FeedAudioAsync writes.
+        a.AddRange(["-f", "s16le", "-ar", $"{_sampleRate}", "-ac", $"{_channels}", "-i", "pipe:0"]);
 
         // Letterboxes instead of stretching; for example a 640x480 source into 1280x720 scales to
         // 960x720 and pads 160 px on each side.
@@ -596,9 +596,10 @@ public sealed class VideoStreamer : IDisposable
         // runs its full length.
         await Task.Delay(TimeSpan.FromSeconds(_everConnected ? Math.Min(2 + _failuresInARow, 15) : 3),
                          CancellationToken.None);
-        // Re-check `_wanted` AFTER the sleep: a Stop() that landed during the backoff
-        // would otherwise be silently undone by the relaunch below.
-        if (!_wanted || _cfg is null) return;
+        // Re-check `_wanted` and the token AFTER the sleep: a Stop() that landed during the backoff
+        // would otherwise be silently undone by the relaunch below, or, followed by a Start, get a
+        // second process launched into the new run.
+        if (ct.IsCancellationRequested || !_wanted || _cfg is null) return;
 
         // Located again before each relaunch, because the binary can disappear during a long
         // outage.
