@@ -593,11 +593,11 @@ public partial class MainWindow : Window
                     : null
                 : await _container.Session.Api.StationListenersAsync(station.Slug);
             _listeners = count;
+            // Recorded only after a successful fetch; UpdateDeckVisuals shows the count only while
+            // this equals the selected station's id.
+            _listenersForStationId = station.Id;
         }
         catch { /* stats unreachable — the chip just stays as it is */ }
-        // Recorded after the fetch attempt; UpdateDeckVisuals shows the count only while this
-        // equals the selected station's id.
-        _listenersForStationId = station.Id;
     }
 
     /// <summary>
@@ -1351,7 +1351,7 @@ public partial class MainWindow : Window
     {
         // Negative input is clamped to zero; 75 gives "1:15" and 3725 gives "1:02:05".
         var t = TimeSpan.FromSeconds(Math.Max(0, seconds));
-        return t.Hours > 0 ? $"{t.Hours}:{t.Minutes:D2}:{t.Seconds:D2}" : $"{t.Minutes}:{t.Seconds:D2}";
+        return t.TotalHours >= 1 ? $"{(int)t.TotalHours}:{t.Minutes:D2}:{t.Seconds:D2}" : $"{t.Minutes}:{t.Seconds:D2}";
     }
 
     /// <summary>

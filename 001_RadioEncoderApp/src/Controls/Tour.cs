@@ -158,7 +158,7 @@ public sealed class TourController
     }
 
     private void RootSizeChanged(object? sender, SizeChangedEventArgs e) =>
-        PositionOverlayCanvas();
+        RenderStep();
 
     private Dictionary<string, FrameworkElement> FindAnchors(DependencyObject root)
     {

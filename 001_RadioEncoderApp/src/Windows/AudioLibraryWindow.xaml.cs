@@ -84,6 +84,7 @@ public partial class AudioLibraryWindow : Window
         FoldersScroll.Visibility = Visibility.Collapsed;
         EmptyState.Visibility = Visibility.Collapsed;
         RescanButton.IsEnabled = !loading;
+        ChooseFolderButton.IsEnabled = !loading;
     }
 
     /// <summary>

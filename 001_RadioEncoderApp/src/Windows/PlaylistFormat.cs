@@ -15,8 +15,8 @@ internal static class PlaylistFormat
         // gives 1:02:05.
         if (double.IsNaN(seconds) || double.IsInfinity(seconds) || seconds < 0) seconds = 0;
         var time = TimeSpan.FromSeconds(seconds);
-        return time.Hours > 0
-            ? $"{time.Hours}:{time.Minutes:D2}:{time.Seconds:D2}"
+        return time.TotalHours >= 1
+            ? $"{(int)time.TotalHours}:{time.Minutes:D2}:{time.Seconds:D2}"
             : $"{time.Minutes}:{time.Seconds:D2}";
     }
 }

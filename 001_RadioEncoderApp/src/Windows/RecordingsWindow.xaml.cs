@@ -342,7 +342,8 @@ public partial class RecordingsWindow : Window
         // TryGetValue guards against a path whose row is no longer registered.
         if (_playing is not null && _playButtons.TryGetValue(_playing, out var button))
             button.Content = Loc.Instance["Rec_Play"];
-        _player.Stop();
+        // Closing, not only stopping, releases the file so the recording can be deleted.
+        _player.Close();
         _playing = null;
     }
 

@@ -177,9 +177,12 @@ public partial class StationPickerWindow : Window
         // The button stays disabled while the refresh is awaited, so it cannot start a second
         // refresh before the first finishes.
         RefreshButton.IsEnabled = false;
-        await _container.Session.RefreshAsync();
-        Render();
-        RefreshButton.IsEnabled = true;
+        try { await _container.Session.RefreshAsync(); }
+        finally
+        {
+            Render();
+            RefreshButton.IsEnabled = true;
+        }
     }
 
     private void Close_Click(object sender, RoutedEventArgs e) => Close();

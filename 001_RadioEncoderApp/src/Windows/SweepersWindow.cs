@@ -51,8 +51,9 @@ public partial class SweepersWindow : Window
         _tick.Tick += (_, _) =>
         {
             // Skipped while editing, because RenderList only touches the list panel and the editor
-            // must not be rebuilt mid-edit.
-            if (_editing is null) RenderList();
+            // must not be rebuilt mid-edit, and while a row or checkbox holds the mouse, so its
+            // press still ends in a Click.
+            if (_editing is null && !IsMouseCaptureWithin) RenderList();
         };
         _tick.Start();
         Closed += (_, _) =>

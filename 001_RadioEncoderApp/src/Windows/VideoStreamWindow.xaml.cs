@@ -68,9 +68,10 @@ public partial class VideoStreamWindow : Window
     /// </summary>
     private DateTime _previewRetryAfterUtc;
     /// <summary>
-    /// Single-slot mailbox written by frame callbacks and drained by the decoder task.
+    /// Single-slot mailbox of the newest frame and its producer, written by frame callbacks and
+    /// drained by the decoder task.
     /// </summary>
-    private byte[]? _latestPreviewFrame;
+    private Tuple<object?, byte[]>? _latestPreviewFrame;
     /// <summary>
     /// 0 or 1; only one decoder task runs while it is 1.
     /// </summary>
@@ -546,7 +547,7 @@ public partial class VideoStreamWindow : Window
     {
         // The Interlocked calls let this run on any thread; the newest frame always lands in the
         // slot, even while a decoder runs.
-        Interlocked.Exchange(ref _latestPreviewFrame, jpeg);
+        Interlocked.Exchange(ref _latestPreviewFrame, Tuple.Create(sender, jpeg));
         // Only the caller that flips the flag from 0 to 1 starts a task; the others return, and
         // the running loop picks up their frame.
         if (Interlocked.Exchange(ref _previewDecoding, 1) == 1)
@@ -570,7 +571,7 @@ public partial class VideoStreamWindow : Window
                     BitmapSource bitmap;
                     try
                     {
-                        using var stream = new MemoryStream(frame);
+                        using var stream = new MemoryStream(frame.Item2);
                         var source = new JpegBitmapDecoder(stream,
                             BitmapCreateOptions.None, BitmapCacheOption.OnLoad).Frames[0];
                         // Freezing lets the bitmap built on this worker thread be used on the UI
@@ -590,7 +591,7 @@ public partial class VideoStreamWindow : Window
                         {
                             // Checked on the UI thread, where _previewSource changes, so a frame
                             // from a replaced producer is discarded.
-                            if (_closed || !ReferenceEquals(sender, _previewSource))
+                            if (_closed || !ReferenceEquals(frame.Item1, _previewSource))
                             {
                                 return;
                             }
