@@ -84,7 +84,6 @@ public partial class AudioLibraryWindow : Window
         FoldersScroll.Visibility = Visibility.Collapsed;
         EmptyState.Visibility = Visibility.Collapsed;
         RescanButton.IsEnabled = !loading;
-        ChooseFolderButton.IsEnabled = !loading;
     }
 
     /// <summary>

@@ -441,8 +441,8 @@ public partial class VideoStreamWindow : Window
         // Negative input clamps to zero; 65 s gives 1:05 and 3725 s gives 1:02:05, with seconds
         // always padded and minutes padded only once hours appear.
         var t = TimeSpan.FromSeconds(Math.Max(0, seconds));
-        return t.Hours > 0
-            ? $"{t.Hours}:{t.Minutes:D2}:{t.Seconds:D2}"
+        return t.TotalHours >= 1
+            ? $"{(int)t.TotalHours}:{t.Minutes:D2}:{t.Seconds:D2}"
             : $"{t.Minutes}:{t.Seconds:D2}";
     }
 
