@@ -15,7 +15,7 @@ using System.Linq;
 public sealed class VoicePreset
 {
     public required string Id { get; init; }          // stable key; saved to settings
-    public required string NameKey { get; init; }     // i18n key (Localizer)
+    public required string NameKey { get; init; }     // i18n key (Loc)
     public bool GateOn { get; init; }
     /// <summary>
     /// Defaults apply only to a preset built without these values; every entry in All sets all of
