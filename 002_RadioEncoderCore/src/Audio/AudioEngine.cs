@@ -65,7 +65,7 @@ public sealed class AudioEngine : IDisposable
     private WasapiOut? _output;
 
     private Mp3Encoder? _encoder;
-    private int _encoderBitrate;
+    private int _recordBitrate;
     /// <summary>
     /// Sink for the worker's encoder. The constructor passes the same instance to StreamClient, and
     /// SetFileTarget attaches or detaches the recording file.
@@ -603,7 +603,7 @@ public sealed class AudioEngine : IDisposable
         // Any running recording is closed first, so each call starts a fresh file. The bitrate
         // given here applies only while not streaming.
         StopRecord();
-        _encoderBitrate = bitrateKbps > 0 ? bitrateKbps : 128;
+        _recordBitrate = bitrateKbps > 0 ? bitrateKbps : 128;
         FileStream f;
         try { f = File.Create(path); }
         catch { return -2; }
@@ -674,10 +674,9 @@ public sealed class AudioEngine : IDisposable
     /// </summary>
     private async Task WorkerLoopAsync(CancellationToken ct)
     {
-        const int framesStep = EncodeFrames;
         // Sized for the largest read, four encode frames of stereo: 1152 × 2 × 4 = 9216 floats,
         // and twice that count in bytes.
-        var pcmFloat = new float[framesStep * Channels * 4];
+        var pcmFloat = new float[EncodeFrames * Channels * 4];
         var pcm16 = new byte[pcmFloat.Length * 2];
         int currentBitrate = 0;
 
@@ -699,7 +698,7 @@ public sealed class AudioEngine : IDisposable
                 // Streaming uses the adaptive rate. Recording alone uses the StartRecord bitrate,
                 // defaulting to 128.
                 int bitrate = _streamWanted ? EffectiveBitrate()
-                    : (_encoderBitrate > 0 ? _encoderBitrate : 128);
+                    : (_recordBitrate > 0 ? _recordBitrate : 128);
                 EffectiveBitrateKbps = bitrate;
                 // A changed bitrate rebuilds the encoder only while not recording, so adaptive
                 // steps taken during a recording keep the current encoder. NeedsRecreate forces a
@@ -712,26 +711,26 @@ public sealed class AudioEngine : IDisposable
                 }
 
                 int read;
-                if (available < framesStep + delayFrames)
+                if (available < EncodeFrames + delayFrames)
                 {
                     // Delay warm-up OR mic stalled: feed the filler ring instead of freezing
                     // the whole encoder (otherwise the broadcast/recording would just stop).
-                    if (FillerRing.AvailableFrames < framesStep)
+                    if (FillerRing.AvailableFrames < EncodeFrames)
                     {
                         await Task.Delay(5, ct);
                         continue;
                     }
-                    read = FillerRing.Read(pcmFloat, framesStep);
+                    read = FillerRing.Read(pcmFloat, EncodeFrames);
                 }
                 else
                 {
                     // Backlog beyond the delay window: encode a small catch-up chunk per
                     // iteration so the stream recovers quickly after a stall.
-                    int take = Math.Min(available - delayFrames, framesStep * 4);
+                    int take = Math.Min(available - delayFrames, EncodeFrames * 4);
                     // Rounded down to whole frames: an excess of 3000 gives 2304, and an excess of
                     // 10000 is capped at 4608.
-                    take = (take / framesStep) * framesStep;
-                    if (take < framesStep)
+                    take = (take / EncodeFrames) * EncodeFrames;
+                    if (take < EncodeFrames)
                     {
                         await Task.Delay(5, ct);
                         continue;

@@ -56,14 +56,14 @@ public struct Biquad
         float alpha = MathF.Sin(w0) / (2f * q);
         float cosW = MathF.Cos(w0);
 
-        float ha0 = (1f + cosW) / 2f;
-        float na1 = -(1f + cosW);
-        float na2 = (1f + cosW) / 2f;
-        float da0 = 1f + alpha;
-        float da1 = -2f * cosW;
-        float da2 = 1f - alpha;
+        float b0 = (1f + cosW) / 2f;
+        float b1 = -(1f + cosW);
+        float b2 = (1f + cosW) / 2f;
+        float a0 = 1f + alpha;
+        float a1 = -2f * cosW;
+        float a2 = 1f - alpha;
 
-        Normalize(ha0, na1, na2, da0, da1, da2);
+        Normalize(b0, b1, b2, a0, a1, a2);
     }
 
     /// <summary>Low shelf: boost/cut below corner. Q≈0.707.</summary>
@@ -80,14 +80,14 @@ public struct Biquad
         float alpha = MathF.Sin(w0) / (2f * q);
         float twoSqrtAAlpha = 2f * MathF.Sqrt(a) * alpha;
 
-        float ha0 = a * (a + 1f - (a - 1f) * cosW + twoSqrtAAlpha);
-        float na1 = 2f * a * (a - 1f - (a + 1f) * cosW);
-        float na2 = a * (a + 1f - (a - 1f) * cosW - twoSqrtAAlpha);
-        float da0 = a + 1f + (a - 1f) * cosW + twoSqrtAAlpha;
-        float da1 = -2f * (a - 1f + (a + 1f) * cosW);
-        float da2 = a + 1f + (a - 1f) * cosW - twoSqrtAAlpha;
+        float b0 = a * (a + 1f - (a - 1f) * cosW + twoSqrtAAlpha);
+        float b1 = 2f * a * (a - 1f - (a + 1f) * cosW);
+        float b2 = a * (a + 1f - (a - 1f) * cosW - twoSqrtAAlpha);
+        float a0 = a + 1f + (a - 1f) * cosW + twoSqrtAAlpha;
+        float a1 = -2f * (a - 1f + (a + 1f) * cosW);
+        float a2 = a + 1f + (a - 1f) * cosW - twoSqrtAAlpha;
 
-        Normalize(ha0, na1, na2, da0, da1, da2);
+        Normalize(b0, b1, b2, a0, a1, a2);
     }
 
     /// <summary>High shelf: boost/cut above corner. Q≈0.707.</summary>
@@ -101,14 +101,14 @@ public struct Biquad
         float alpha = MathF.Sin(w0) / (2f * q);
         float twoSqrtAAlpha = 2f * MathF.Sqrt(a) * alpha;
 
-        float ha0 = a * (a + 1f + (a - 1f) * cosW + twoSqrtAAlpha);
-        float na1 = -2f * a * (a - 1f + (a + 1f) * cosW);
-        float na2 = a * (a + 1f + (a - 1f) * cosW - twoSqrtAAlpha);
-        float da0 = a + 1f - (a - 1f) * cosW + twoSqrtAAlpha;
-        float da1 = 2f * (a - 1f - (a + 1f) * cosW);
-        float da2 = a + 1f - (a - 1f) * cosW - twoSqrtAAlpha;
+        float b0 = a * (a + 1f + (a - 1f) * cosW + twoSqrtAAlpha);
+        float b1 = -2f * a * (a - 1f + (a + 1f) * cosW);
+        float b2 = a * (a + 1f + (a - 1f) * cosW - twoSqrtAAlpha);
+        float a0 = a + 1f - (a - 1f) * cosW + twoSqrtAAlpha;
+        float a1 = 2f * (a - 1f - (a + 1f) * cosW);
+        float a2 = a + 1f - (a - 1f) * cosW - twoSqrtAAlpha;
 
-        Normalize(ha0, na1, na2, da0, da1, da2);
+        Normalize(b0, b1, b2, a0, a1, a2);
     }
 
     /// <summary>Peaking / bell at a mid frequency. Q≈1.0.</summary>
@@ -123,14 +123,14 @@ public struct Biquad
         float cosW = MathF.Cos(w0);
         float alpha = MathF.Sin(w0) / (2f * q);
 
-        float ha0 = 1f + alpha * a;
-        float na1 = -2f * cosW;
-        float na2 = 1f - alpha * a;
-        float da0 = 1f + alpha / a;
-        float da1 = -2f * cosW;
-        float da2 = 1f - alpha / a;
+        float b0 = 1f + alpha * a;
+        float b1 = -2f * cosW;
+        float b2 = 1f - alpha * a;
+        float a0 = 1f + alpha / a;
+        float a1 = -2f * cosW;
+        float a2 = 1f - alpha / a;
 
-        Normalize(ha0, na1, na2, da0, da1, da2);
+        Normalize(b0, b1, b2, a0, a1, a2);
     }
 
     private void SetBypass()

@@ -21,7 +21,7 @@ public sealed class FloatRingBuffer
     /// <summary>
     /// Ranges from 0 to _capacity; _readPos is always below _capacity.
     /// </summary>
-    private int _writeFrames;             // frames currently held
+    private int _heldFrames;             // frames currently held
 
     public FloatRingBuffer(int channels, int capacityFrames)
     {
@@ -34,7 +34,7 @@ public sealed class FloatRingBuffer
 
     public int AvailableFrames
     {
-        get { lock (_gate) return _writeFrames; }
+        get { lock (_gate) return _heldFrames; }
     }
 
     /// <summary>Overwrite-oldest on overflow: intake must never block.</summary>
@@ -50,17 +50,17 @@ public sealed class FloatRingBuffer
                 interleaved = interleaved.Slice((frames - _capacity) * Channels);
                 frames = _capacity;
             }
-            int free = _capacity - _writeFrames;
+            int free = _capacity - _heldFrames;
             if (frames > free)
             {
                 // Example: capacity 100 holding 90 frames, writing 30: free is 10, so 20 oldest
                 // frames go, held becomes 70, and 100 after the write.
                 int drop = frames - free;
                 _readPos = (_readPos + drop) % _capacity;
-                _writeFrames -= drop;
+                _heldFrames -= drop;
             }
             // Write in up to two contiguous passes (wrap).
-            int writePos = (_readPos + _writeFrames) % _capacity;
+            int writePos = (_readPos + _heldFrames) % _capacity;
             // Example: capacity 100, write position 90, 30 frames: 10 go at the end and the
             // remaining 20 at index 0.
             int firstPass = Math.Min(frames, _capacity - writePos);
@@ -72,7 +72,7 @@ public sealed class FloatRingBuffer
                 interleaved.Slice(consumed, frames * Channels - consumed)
                            .CopyTo(_buf.AsSpan(0));
             }
-            _writeFrames += frames;
+            _heldFrames += frames;
         }
     }
 
@@ -83,7 +83,7 @@ public sealed class FloatRingBuffer
         {
             // dst must hold at least frames * Channels floats, because the zero-fill covers that
             // whole range.
-            int pull = Math.Min(frames, _writeFrames);
+            int pull = Math.Min(frames, _heldFrames);
             int firstPass = Math.Min(pull, _capacity - _readPos);
             var src = _buf.AsSpan(_readPos * Channels, firstPass * Channels);
             src.CopyTo(dst);
@@ -95,7 +95,7 @@ public sealed class FloatRingBuffer
             // Wrapping keeps _readPos below capacity, so the write position derived in Write stays
             // valid.
             _readPos = (_readPos + pull) % _capacity;
-            _writeFrames -= pull;
+            _heldFrames -= pull;
 
             if (pull < frames)
             {
@@ -112,9 +112,9 @@ public sealed class FloatRingBuffer
         lock (_gate)
         {
             // Asking to drop more than is held just empties the buffer.
-            int drop = Math.Min(frames, _writeFrames);
+            int drop = Math.Min(frames, _heldFrames);
             _readPos = (_readPos + drop) % _capacity;
-            _writeFrames -= drop;
+            _heldFrames -= drop;
         }
     }
 
@@ -125,7 +125,7 @@ public sealed class FloatRingBuffer
             // Clears the positions only; old samples stay in the array but are overwritten before
             // they can be read again.
             _readPos = 0;
-            _writeFrames = 0;
+            _heldFrames = 0;
         }
     }
 }
