@@ -44,7 +44,7 @@ public partial class Engine : ObservableObject
         _scenes = scenes;
         // Field initializers run before the constructor body, so Audio and its mixer already exist
         // here. The video streamer reads the mixer's video audio ring at 44100 Hz with 2 channels.
-        VideoStream = new VideoStreamer(Audio.Mixer.VideoAudioRing, 44100, 2);
+        VideoStream = new VideoStreamer(Audio.Mixer.VideoAudioRing, AudioEngine.SampleRate, AudioEngine.Channels);
     }
 
     public VideoStreamer VideoStream { get; }
@@ -55,7 +55,7 @@ public partial class Engine : ObservableObject
     private readonly float[] _fillerBuf = new float[22050];
     public AudioEngine Audio { get; } = new();
     public SceneLibrary Scenes => _scenes;
-    public ObservableCollection<RadioEncoder.Core.Data.AdviceItem> Advice { get; } = new();
+    public ObservableCollection<AdviceItem> Advice { get; } = new();
     /// <summary>
     /// Maps a rule id to the time until which its advice stays muted; DismissAdvice sets it.
     /// </summary>
@@ -115,7 +115,7 @@ public partial class Engine : ObservableObject
     [ObservableProperty] private int effectiveBitrateKbps;
 
     /// <summary>The station whose Go Live button was pressed most recently.</summary>
-    [ObservableProperty] private RadioEncoder.Core.Models.Station? liveStation;
+    [ObservableProperty] private Station? liveStation;
 
     /// <summary>
     /// Start of the current uplink-rate window and the byte count at that start.

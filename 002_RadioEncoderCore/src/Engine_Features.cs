@@ -124,7 +124,7 @@ public partial class Engine
         if (_fillerLoadedPath != _settings.DelayFillerPath)
         {
             _fillerPlayer?.Dispose();
-            _fillerPlayer = new DeckPlayer(44100, 2);
+            _fillerPlayer = new DeckPlayer(AudioEngine.SampleRate, AudioEngine.Channels);
             _fillerPlayer.Load(_settings.DelayFillerPath);
             _fillerLoadedPath = _settings.DelayFillerPath;
         }
@@ -221,9 +221,9 @@ public partial class Engine
         // Talking is judged from the smoothed voice level. The rule also needs an always-on mic,
         // Auto Talk off, music playing, and music averaging more than 1.4 times the voice.
         // Example: voice at 0.1 and music at 0.15 raises it.
-        var wasTalking = MicMode != MicMode.Off && _voiceLevelAvg > 0.05f;
+        var talking = MicMode != MicMode.Off && _voiceLevelAvg > 0.05f;
         Raise("musicOverVoice", MicMode == MicMode.Always && !_settings.AutoTalkOn &&
-            MusicState == DeckState.Playing && wasTalking && _musicLevelAvg > (_voiceLevelAvg * 1.4f),
+            MusicState == DeckState.Playing && talking && _musicLevelAvg > (_voiceLevelAvg * 1.4f),
             "Your music sounds louder than your voice while you're talking.",
             "Turn on Auto Talk", () => { _settings.AutoTalkOn = true; });
 

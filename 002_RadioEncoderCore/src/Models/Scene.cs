@@ -32,7 +32,7 @@ public sealed class Scene
     /// Defaults for any scene that doesn't set them: ducking 0.03, voice "natural", all three gains
     /// 1.0 and 128 kbps.
     /// </summary>
-    public double DuckLevel { get; set; } = 0.03;
+    public double DuckLevel { get; set; } = AppSettings.DefaultDuckLevel;
     public string VoicePresetId { get; set; } = "natural";
     /// <summary>
     /// "" = keep whatever playlist is selected; the scene then changes

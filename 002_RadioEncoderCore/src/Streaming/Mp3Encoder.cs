@@ -52,9 +52,9 @@ public sealed class Mp3Encoder : IDisposable
         NativeLame.lame_set_in_samplerate(gfp, sampleRate);
         NativeLame.lame_set_out_samplerate(gfp, sampleRate);
         NativeLame.lame_set_num_channels(gfp, channels);
-        NativeLame.lame_set_mode(gfp, channels == 1 ? 3 : 1); // MONO : STEREO
+        NativeLame.lame_set_mode(gfp, channels == 1 ? NativeLame.Mono : NativeLame.JointStereo);
         NativeLame.lame_set_brate(gfp, bitrateKbps);
-        NativeLame.lame_set_VBR(gfp, 0); // CBR — simplest for a streaming sink
+        NativeLame.lame_set_VBR(gfp, NativeLame.VbrOff); // CBR — simplest for a streaming sink
         NativeLame.lame_set_quality(gfp, quality);
         NativeLame.lame_set_bWriteVbrTag(gfp, 0);
         if (NativeLame.lame_init_params(gfp) < 0)
@@ -81,8 +81,8 @@ public sealed class Mp3Encoder : IDisposable
         // For 1152 frames the buffer needs 1440 + 7200 = 8640 bytes; it only grows and is reused
         // across calls.
         if (_mp3buf.Length < outCap) _mp3buf = new byte[outCap];
-        // Handles already built at quality 5 or faster skip timing entirely.
-        var sw = _builtQuality < 5 ? System.Diagnostics.Stopwatch.StartNew() : null; // only timed while a faster setting is left
+        // Handles already built at the fallback quality or faster skip timing entirely.
+        var sw = _builtQuality < FallbackQuality ? System.Diagnostics.Stopwatch.StartNew() : null; // only timed while a faster setting is left
         int n = NativeLame.lame_encode_buffer_interleaved(_gfp, buf, samples, _mp3buf, _mp3buf.Length);
         if (sw is not null)
         {
