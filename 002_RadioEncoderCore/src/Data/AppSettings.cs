@@ -87,7 +87,7 @@ public partial class AppSettings : ObservableObject
 
     // ---- Jingles pads ----
     // Pad paths indexed 0–5 — "" for an empty pad.
-    [ObservableProperty] private System.Collections.Generic.List<string> jinglePads = new() { "", "", "", "", "", "" };
+    [ObservableProperty] private List<string> jinglePads = new() { "", "", "", "", "", "" };
 
     // Dip the show while a jingle plays.
     [ObservableProperty] private bool jinglesDuck = true;
@@ -192,7 +192,7 @@ public partial class AppSettings : ObservableObject
     {
         // A null path falls back to settings.json inside AppPaths.DataDir, while callers can pass
         // their own file.
-        _path = path ?? System.IO.Path.Combine(AppPaths.DataDir, "settings.json");
+        _path = path ?? Path.Combine(AppPaths.DataDir, "settings.json");
     }
 
     /// One-time startup load. Reads defaults instead of crashing when the
@@ -478,7 +478,7 @@ public partial class AppSettings : ObservableObject
         /// Starts empty rather than with six slots, so a file without this key fails Apply's count
         /// check and the six-slot default from the field initializer stays.
         /// </summary>
-        public System.Collections.Generic.List<string> JinglePads { get; set; } = new();
+        public List<string> JinglePads { get; set; } = new();
         public bool JinglesDuck { get; set; } = true;
         public bool DeadAirOn { get; set; }
         public int DeadAirSeconds { get; set; } = 8;

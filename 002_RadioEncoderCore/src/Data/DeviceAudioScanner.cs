@@ -37,7 +37,7 @@ public static class DeviceAudioScanner
     };
 
     /// <summary>True when the path's extension is one the decks play.</summary>
-    public static bool IsAudio(string path) => Extensions.Contains(System.IO.Path.GetExtension(path));
+    public static bool IsAudio(string path) => Extensions.Contains(Path.GetExtension(path));
 
     /// <summary>
     /// Walks <paramref name="roots"/>, or the user's usual music folders when null, and returns the
@@ -53,7 +53,7 @@ public static class DeviceAudioScanner
         {
             if (!Directory.Exists(root)) continue;
             Stack<string> pending = new();
-            pending.Push(System.IO.Path.TrimEndingDirectorySeparator(System.IO.Path.GetFullPath(root)));
+            pending.Push(Path.TrimEndingDirectorySeparator(Path.GetFullPath(root)));
             while (pending.Count > 0 && count < limit)
             {
                 string dir = pending.Pop();
@@ -70,7 +70,7 @@ public static class DeviceAudioScanner
                 if (files.Count > 0)
                 {
                     // A drive root has no folder name of its own and shows its path instead.
-                    string name = System.IO.Path.GetFileName(dir);
+                    string name = Path.GetFileName(dir);
                     found.Add(new AudioFolder { Path = dir, Name = name.Length > 0 ? name : dir, Files = files });
                     count += files.Count;
                 }
@@ -92,7 +92,7 @@ public static class DeviceAudioScanner
         return new List<string>
         {
             Environment.GetFolderPath(Environment.SpecialFolder.MyMusic),
-            System.IO.Path.Combine(home, "Downloads"),
+            Path.Combine(home, "Downloads"),
             Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory),
             Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments),
         }.Where(p => !string.IsNullOrEmpty(p)).ToList();

@@ -5,7 +5,6 @@
  * non-builtin part of the list.
  */
 using System.Text.Json;
-using System.Runtime.InteropServices;
 using CommunityToolkit.Mvvm.ComponentModel;
 using RadioEncoder.Core.Audio;
 using RadioEncoder.Core.Models;
@@ -48,8 +47,8 @@ public partial class SceneLibrary : ObservableObject
             Directory.CreateDirectory(Path.GetDirectoryName(_path)!);
             // Builtins are filtered out because Load re-adds them from Scene.Builtins, and writing
             // them here would duplicate them on the next load.
-            List<Scene> userSpan = Scenes.Where(s => !s.Builtin).ToList();
-            File.WriteAllText(_path, JsonSerializer.Serialize(userSpan));
+            List<Scene> userScenes = Scenes.Where(s => !s.Builtin).ToList();
+            File.WriteAllText(_path, JsonSerializer.Serialize(userScenes));
         }
         catch { }
     }
@@ -71,20 +70,8 @@ public partial class SceneLibrary : ObservableObject
             BitrateKbps = s.BitrateKbps, PlaylistId = activePlaylistId,
             JinglesDuck = s.JinglesDuck,
         };
-        List<Scene> prev = Scenes;
-        // Builds a copy one slot longer: with 3 existing scenes, len is 4, slots 0–2 receive the
-        // old scenes and slot 3 the new one, so the new scene always goes last.
-        int len = 1 + prev.Count;
-        List<Scene> next = new(len);
-        // SetCount makes the slots addressable first, since AsSpan covers only Count elements, not
-        // capacity.
-        CollectionsMarshal.SetCount(next, len);
-        Span<Scene> nextDest = CollectionsMarshal.AsSpan(next);
-        int i = 0;
-        Span<Scene> prevSpan = CollectionsMarshal.AsSpan(prev);
-        prevSpan.CopyTo(nextDest.Slice(i, prevSpan.Length));
-        i += prevSpan.Length;
-        nextDest[i] = scene;
+        // The new scene always goes last.
+        List<Scene> next = [.. Scenes, scene];
         // Re-assign so the property setter raises change notifications —
         // a bare `.Add` on the existing list wouldn't.
         Scenes = next;

@@ -62,7 +62,7 @@ public partial class Session : ObservableObject
     /// changes keeps the old token.
     /// </summary>
     public PanelApi Api => new(BaseUrl, Token);
-    public PanelApi ApiWith(System.Net.Http.HttpClient client) => new(BaseUrl, Token, client);
+    public PanelApi ApiWith(HttpClient client) => new(BaseUrl, Token, client);
 
     /// <summary>
     /// Reads each key in turn. An exception keeps what was already read and skips the remaining
@@ -206,12 +206,12 @@ public partial class Session : ObservableObject
 
     public void RemoveManual()
     {
-        var wasSelected = ManualStation?.Id;
+        var manualId = ManualStation?.Id;
         ManualStation = null;
         SecureStore.Remove("manual_station");
         // When no manual stream existed and SelectedId is null, both sides are null and the first
         // account station gets picked.
-        if (SelectedId == wasSelected) SelectedId = Stations.FirstOrDefault()?.Id;
+        if (SelectedId == manualId) SelectedId = Stations.FirstOrDefault()?.Id;
     }
 
     /// <summary>

@@ -180,7 +180,7 @@ public sealed class VideoStreamer : IDisposable
     private int _failuresInARow;
 
     /// <summary>Where ffmpeg's output is written, in the app's data folder.</summary>
-    public static string LogPath => Path.Combine(Data.AppPaths.DataDir, "video-ffmpeg.log");
+    public static string LogPath => Path.Combine(AppPaths.DataDir, "video-ffmpeg.log");
 
     public VideoStreamer(FloatRingBuffer audioRing, int sampleRate, int channels)
     {
