@@ -44,7 +44,7 @@ public static class SupportLink
     {
         // Percent-escaping keeps the spaces and other characters of the message valid inside the
         // query string.
-        string message = System.Uri.EscapeDataString("Please i need help with the radio encoder App");
+        string message = Uri.EscapeDataString("Please i need help with the radio encoder App");
         try
         {
             // UseShellExecute lets the default handler open the URL. Any launch failure is

@@ -494,7 +494,7 @@ public partial class PlaylistPanel : UserControl
             VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
             HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled,
             Content = list,
-            PanningMode = System.Windows.Controls.PanningMode.VerticalOnly,
+            PanningMode = PanningMode.VerticalOnly,
         };
         // Registered so the next Render can save this list's offset and the deferred step can
         // restore it.
@@ -748,7 +748,7 @@ public partial class PlaylistPanel : UserControl
             if (d is ButtonBase) return true;
             // Text elements such as Run are not Visuals, so the walk switches to the logical tree
             // for them; otherwise a click on text would stop short of the button.
-            d = d is System.Windows.Media.Visual ? VisualTreeHelper.GetParent(d) : LogicalTreeHelper.GetParent(d);
+            d = d is Visual ? VisualTreeHelper.GetParent(d) : LogicalTreeHelper.GetParent(d);
         }
         return false;
     }
@@ -845,7 +845,7 @@ public partial class PlaylistPanel : UserControl
             // The int Tag and direct membership in the list pick out the row Border itself, not
             // the pill Borders nested inside it.
             if (d is Border b && b.Tag is int && list.Children.Contains(b)) return b;
-            d = d is System.Windows.Media.Visual ? VisualTreeHelper.GetParent(d) : LogicalTreeHelper.GetParent(d);
+            d = d is Visual ? VisualTreeHelper.GetParent(d) : LogicalTreeHelper.GetParent(d);
         }
         return null;
     }

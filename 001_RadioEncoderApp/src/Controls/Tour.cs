@@ -54,7 +54,7 @@ public sealed class TourController
     /// Starts as an empty list so IsActive and the index logic never see null before the first
     /// Start.
     /// </summary>
-    private IReadOnlyList<TourStep> _steps = System.Array.Empty<TourStep>();
+    private IReadOnlyList<TourStep> _steps = Array.Empty<TourStep>();
     /// <summary>
     /// Position in _steps of the step on screen, kept between 0 and Count - 1 by Next and Back.
     /// </summary>
@@ -75,7 +75,7 @@ public sealed class TourController
     private Popup? _popup;
     private FrameworkElement? _root;
 
-    public event System.Action? Finished;
+    public event Action? Finished;
     /// <summary>
     /// Stop sets _popup to null, so this reads false both before Start and after the tour ends.
     /// </summary>
@@ -337,8 +337,8 @@ public sealed class TourController
 
         // Max guards against a negative size; before layout has run the root's actual size is 0,
         // which gives an empty canvas.
-        _canvas.Width = System.Math.Max(0, _root.ActualWidth);
-        _canvas.Height = System.Math.Max(0, _root.ActualHeight);
+        _canvas.Width = Math.Max(0, _root.ActualWidth);
+        _canvas.Height = Math.Max(0, _root.ActualHeight);
 
         if (_popup != null)
         {
@@ -440,12 +440,12 @@ public sealed class TourController
 
         // Centres the card horizontally, but never closer than 16 pixels to the left edge: (1000 -
         // 420) / 2 = 290.
-        double left = System.Math.Max(16, (_canvas.Width - _card.Width) / 2);
+        double left = Math.Max(16, (_canvas.Width - _card.Width) / 2);
         // Otherwise the card sits at the bottom: with an 800-pixel canvas and a 200-pixel card,
         // top is 800 - 200 - 16 = 584.
         double top = putCardAbove
             ? 16
-            : System.Math.Max(16, _canvas.Height - cardH - 16);
+            : Math.Max(16, _canvas.Height - cardH - 16);
 
         Canvas.SetLeft(_card, left);
         Canvas.SetTop(_card, top);
@@ -457,7 +457,7 @@ public sealed class TourController
 /// </summary>
 public sealed class UpperConverter : System.Windows.Data.IValueConverter
 {
-    public object Convert(object value, System.Type targetType, object parameter,
+    public object Convert(object value, Type targetType, object parameter,
         System.Globalization.CultureInfo culture)
     {
         // Uses the current UI culture rather than the culture argument; values that are not
@@ -471,7 +471,7 @@ public sealed class UpperConverter : System.Windows.Data.IValueConverter
     /// <summary>
     /// Throws, so the converter only works on one-way bindings.
     /// </summary>
-    public object ConvertBack(object value, System.Type targetType, object parameter,
+    public object ConvertBack(object value, Type targetType, object parameter,
         System.Globalization.CultureInfo culture) =>
-        throw new System.NotSupportedException();
+        throw new NotSupportedException();
 }

@@ -181,28 +181,28 @@ public partial class AudioLibraryWindow : Window
         bool expanded = _expandedPath == folder.Path;
 
         // Folder label: [folder icon] [name / "N tracks" stacked]
-        var labelRow = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
-        labelRow.Children.Add(new System.Windows.Controls.TextBlock
+        var labelRow = new StackPanel { Orientation = Orientation.Horizontal };
+        labelRow.Children.Add(new TextBlock
         {
             Text = "\uE8B7", FontFamily = new System.Windows.Media.FontFamily("Segoe MDL2 Assets"),
             FontSize = 18, Foreground = gold, VerticalAlignment = VerticalAlignment.Center,
             Margin = new Thickness(0, 0, 12, 0)
         });
         var stack = new StackPanel();
-        stack.Children.Add(new System.Windows.Controls.TextBlock
+        stack.Children.Add(new TextBlock
         {
             Text = folder.Name, FontWeight = FontWeights.Bold, TextWrapping = TextWrapping.Wrap
         });
         // The singular key is used only for exactly one file. Zero files use the plural key.
         string countKey = folder.Files.Count == 1 ? "AudioLib_TrackCountOne" : "AudioLib_TrackCount";
-        stack.Children.Add(new System.Windows.Controls.TextBlock
+        stack.Children.Add(new TextBlock
         {
             Text = string.Format(Loc.Instance[countKey], folder.Files.Count),
             Foreground = muted, FontSize = 12
         });
         labelRow.Children.Add(stack);
 
-        var toggle = new System.Windows.Controls.Button
+        var toggle = new Button
         {
             Style = (Style)FindResource("RowToggleButtonStyle"),
             Content = labelRow
@@ -216,13 +216,13 @@ public partial class AudioLibraryWindow : Window
         };
 
         // "Add all" | "Add rest" | "Added" chip.
-        var addChip = new System.Windows.Controls.Button
+        var addChip = new Button
         {
             Style = (Style)FindResource("IconButtonStyle"),
             Padding = new Thickness(10, 6, 10, 6),
             VerticalAlignment = VerticalAlignment.Center,
             Margin = new Thickness(6, 0, 2, 0),
-            Content = new System.Windows.Controls.TextBlock
+            Content = new TextBlock
             {
                 Text = Loc.Instance[allIn ? "AudioLib_Added" : (someIn ? "AudioLib_AddRest" : "AudioLib_AddAll")],
                 FontWeight = FontWeights.Bold, FontSize = 12.5,
@@ -239,10 +239,10 @@ public partial class AudioLibraryWindow : Window
         };
 
         // Expand/collapse chevron.
-        var chevron = new System.Windows.Controls.Button
+        var chevron = new Button
         {
             Style = (Style)FindResource("IconButtonStyle"),
-            Content = new System.Windows.Controls.TextBlock
+            Content = new TextBlock
             {
                 Text = expanded ? "\uE70E" : "\uE70D",
                 FontFamily = new System.Windows.Media.FontFamily("Segoe MDL2 Assets"),
@@ -259,9 +259,9 @@ public partial class AudioLibraryWindow : Window
         var headRow = new Grid();
         // The star column lets the label take the remaining width, while the chip and chevron size
         // to their content.
-        headRow.ColumnDefinitions.Add(new ColumnDefinition { Width = new System.Windows.GridLength(1, System.Windows.GridUnitType.Star) });
-        headRow.ColumnDefinitions.Add(new ColumnDefinition { Width = System.Windows.GridLength.Auto });
-        headRow.ColumnDefinitions.Add(new ColumnDefinition { Width = System.Windows.GridLength.Auto });
+        headRow.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        headRow.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        headRow.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         Grid.SetColumn(toggle, 0); Grid.SetColumn(addChip, 1); Grid.SetColumn(chevron, 2);
         headRow.Children.Add(toggle); headRow.Children.Add(addChip); headRow.Children.Add(chevron);
 
@@ -274,11 +274,11 @@ public partial class AudioLibraryWindow : Window
             {
                 // IsChecked is set before any handler is attached, so building the box never fires
                 // Checked.
-                var box = new System.Windows.Controls.CheckBox
+                var box = new CheckBox
                 {
                     IsChecked = _selected.Contains(path),
                     Margin = new Thickness(46, 3, 12, 3),
-                    Content = new System.Windows.Controls.TextBlock
+                    Content = new TextBlock
                     {
                         Text = System.IO.Path.GetFileName(path),
                         TextTrimming = TextTrimming.CharacterEllipsis,

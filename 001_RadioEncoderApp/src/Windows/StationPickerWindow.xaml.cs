@@ -172,7 +172,7 @@ public partial class StationPickerWindow : Window
 
     private void Refresh_Click(object sender, RoutedEventArgs e) => _ = RefreshAsync();
 
-    private async System.Threading.Tasks.Task RefreshAsync()
+    private async Task RefreshAsync()
     {
         // The button stays disabled while the refresh is awaited, so it cannot start a second
         // refresh before the first finishes.
