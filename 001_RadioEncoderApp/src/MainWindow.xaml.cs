@@ -454,7 +454,7 @@ public partial class MainWindow : Window
         AutoTalkDetails.Visibility = _container.Settings.AutoTalkOn ? Visibility.Visible : Visibility.Collapsed;
     }
 
-    private void AdvancedSlider_Changed(object sender, RoutedEventArgs e) => MarkCustomPreset();
+    private void AdvancedToggle_Changed(object sender, RoutedEventArgs e) => MarkCustomPreset();
 
     private void AdvancedSlider_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e) => MarkCustomPreset();
 
@@ -467,7 +467,7 @@ public partial class MainWindow : Window
         // user edits. The id is written only when it differs, which avoids a redundant property
         // change on every slider tick.
         if (_applyingPreset || !IsLoaded) return;
-        if (_container.Settings.VoicePresetId != "custom") _container.Settings.VoicePresetId = "custom";
+        if (_container.Settings.VoicePresetId != VoicePresets.CustomId) _container.Settings.VoicePresetId = VoicePresets.CustomId;
     }
 
     /// <summary>
@@ -511,7 +511,7 @@ public partial class MainWindow : Window
         if (_tour.IsActive) return;
         // Defer one dispatcher pass so the window's finished layout is what gets measured.
         Dispatcher.BeginInvoke(() => _tour.Start(Content as FrameworkElement, DeckTourSteps.All),
-            System.Windows.Threading.DispatcherPriority.Loaded);
+            DispatcherPriority.Loaded);
     }
 
     // ── Polling ──────────────────────────────────────────────────────
@@ -628,13 +628,13 @@ public partial class MainWindow : Window
         // and last arms fix the tuple's element type.
         var (statusText, statusRes, statusBrush) = engine.StreamState switch
         {
-            StreamState.Live => (Loc["Deck_OnAir"], "LiveBrush", (System.Windows.Media.Brush)Brushes.White),
+            StreamState.Live => (Loc["Deck_OnAir"], "LiveBrush", (Brush)Brushes.White),
             StreamState.Connecting => (Loc["Deck_Connecting"], "WarnBrush", Brushes.White),
             StreamState.Reconnecting => (Loc["Deck_Reconnecting"], "WarnBrush", Brushes.White),
-            _ => (Loc["Deck_OffAir"], "Surface2Brush", (System.Windows.Media.Brush)FindResource("Ink2Brush")),
+            _ => (Loc["Deck_OffAir"], "Surface2Brush", (Brush)FindResource("Ink2Brush")),
         };
         StationStatusText.Text = statusText;
-        StationStatusPill.Background = (System.Windows.Media.Brush)FindResource(statusRes);
+        StationStatusPill.Background = (Brush)FindResource(statusRes);
         StationStatusText.Foreground = statusBrush;
         StationStatusDot.Fill = statusBrush;
         UpdateSignalChip(engine);
@@ -660,10 +660,10 @@ public partial class MainWindow : Window
         var autoTalk = engine.MicMode == MicMode.Always && s.AutoTalkOn;
         // Always-on and auto-talk share MicMode.Always, so the always-on button lights only when
         // auto-talk is off, and exactly one of the four mode buttons is highlighted.
-        SetMicHighlight(MicAlwaysBtnDeck, engine.MicMode == MicMode.Always && !autoTalk);
-        SetMicHighlight(MicAutoTalkBtnDeck, autoTalk);
-        SetMicHighlight(MicTapBtnDeck, engine.MicMode == MicMode.TapToTalk);
-        SetMicHighlight(MicOffBtnDeck, engine.MicMode == MicMode.Off);
+        SetHighlight(MicAlwaysBtnDeck, engine.MicMode == MicMode.Always && !autoTalk);
+        SetHighlight(MicAutoTalkBtnDeck, autoTalk);
+        SetHighlight(MicTapBtnDeck, engine.MicMode == MicMode.TapToTalk);
+        SetHighlight(MicOffBtnDeck, engine.MicMode == MicMode.Off);
 
         UpdateMicBig(engine, autoTalk);
 
@@ -677,12 +677,12 @@ public partial class MainWindow : Window
         MusicGainText.Text = $"{(int)Math.Round(s.MusicGain * 100)}%";
         MonitorStateText.Text = s.MonitorOn ? Loc["Deck_Monitor_OnHint"] : Loc["Deck_Monitor_OffHint"];
 
-        // SetMicHighlight doubles as the general "selected" look: the scene matching LastAppliedId
+        // SetHighlight is also the general "selected" look: the scene matching LastAppliedId
         // and the preset matching VoicePresetId light up, so "custom" lights no preset.
         foreach (var child in SceneButtonsPanel.Children.OfType<Button>())
-            SetMicHighlight(child, (string)child.Tag == _container.Scenes.LastAppliedId);
+            SetHighlight(child, (string)child.Tag == _container.Scenes.LastAppliedId);
         foreach (var child in VoicePresetButtonsPanel.Children.OfType<Button>())
-            SetMicHighlight(child, (string)child.Tag == s.VoicePresetId);
+            SetHighlight(child, (string)child.Tag == s.VoicePresetId);
 
         // Setting IsChecked raises Checked or Unchecked whenever the value differs, which calls
         // SetSystemAudio with the engine's own value.
@@ -719,8 +719,8 @@ public partial class MainWindow : Window
         MusicNextText.Text = next == null ? "" : string.Format(Loc["Deck_Music_Next"], string.IsNullOrEmpty(next.Artist) ? next.Title : $"{next.Artist} — {next.Title}");
         MusicNextText.Visibility = next == null ? Visibility.Collapsed : Visibility.Visible;
         MusicPlaylistNameText.Text = $"{playlist.Name} ({snapshot.Tracks.Count})";
-        ShuffleGlyph.Foreground = snapshot.Shuffle ? (System.Windows.Media.Brush)FindResource("BrandBrush") : (System.Windows.Media.Brush)FindResource("MuteBrush");
-        RepeatGlyph.Foreground = snapshot.RepeatMode == RepeatMode.Off ? (System.Windows.Media.Brush)FindResource("MuteBrush") : (System.Windows.Media.Brush)FindResource("BrandBrush");
+        ShuffleGlyph.Foreground = snapshot.Shuffle ? (Brush)FindResource("BrandBrush") : (Brush)FindResource("MuteBrush");
+        RepeatGlyph.Foreground = snapshot.RepeatMode == RepeatMode.Off ? (Brush)FindResource("MuteBrush") : (Brush)FindResource("BrandBrush");
         // Repeat-one gets its own glyph; colour alone separates repeat off from the other modes.
         RepeatGlyph.Text = snapshot.RepeatMode == RepeatMode.One ? "\uE8ED" : "\uE8EE";
 
@@ -749,10 +749,10 @@ public partial class MainWindow : Window
         DeadAirSilentPill.Text = string.Format(Loc["Deck_DeadAir_SilentFor"], (int)engine.DeadAirSilentSeconds);
 
         foreach (var child in SafetyDelayChipsPanel.Children.OfType<Button>())
-            SetMicHighlight(child, (int)child.Tag == s.SafetyDelaySeconds);
+            SetHighlight(child, (int)child.Tag == s.SafetyDelaySeconds);
         // Dump is only offered while a delay is set, so the button hides at 0.
         DumpButton.Visibility = s.SafetyDelaySeconds > 0 ? Visibility.Visible : Visibility.Collapsed;
-        DelayFillerNameText.Text = string.IsNullOrEmpty(s.DelayFillerPath) ? Loc["Deck_SafetyDelay_None"] : System.IO.Path.GetFileName(s.DelayFillerPath);
+        DelayFillerNameText.Text = string.IsNullOrEmpty(s.DelayFillerPath) ? Loc["Deck_SafetyDelay_None"] : Path.GetFileName(s.DelayFillerPath);
 
         DelayStatusPill.Visibility = s.SafetyDelaySeconds > 0 ? Visibility.Visible : Visibility.Collapsed;
         if (s.SafetyDelaySeconds > 0)
@@ -763,8 +763,8 @@ public partial class MainWindow : Window
                 ? string.Format(Loc["Deck_SafetyDelay_Rebuilding"], (int)engine.DelayBufferedSeconds)
                 : string.Format(Loc["Deck_SafetyDelay_Ready"], s.SafetyDelaySeconds);
             DelayStatusPill.Foreground = engine.DelayRebuilding
-                ? (System.Windows.Media.Brush)FindResource("WarnBrush")
-                : (System.Windows.Media.Brush)FindResource("GoodBrush");
+                ? (Brush)FindResource("WarnBrush")
+                : (Brush)FindResource("GoodBrush");
         }
 
         // Saving needs the rolling buffer on, a live stream and no save already running; during a
@@ -791,8 +791,8 @@ public partial class MainWindow : Window
                 _ => "",
             };
             VideoDeckPill.Background = engine.VideoState == StreamState.Live
-                ? (System.Windows.Media.Brush)FindResource("LiveBrush")
-                : engine.VideoState == StreamState.Failed ? (System.Windows.Media.Brush)FindResource("BadBrush") : (System.Windows.Media.Brush)FindResource("WarnBrush");
+                ? (Brush)FindResource("LiveBrush")
+                : engine.VideoState == StreamState.Failed ? (Brush)FindResource("BadBrush") : (Brush)FindResource("WarnBrush");
         }
 
         // Shown only when adaptive bitrate is on, the stream is live and the effective rate is
@@ -857,8 +857,8 @@ public partial class MainWindow : Window
             SignalLevel.Fair => "WarnBrush",
             _ => "BadBrush",
         };
-        var activeBrush = (System.Windows.Media.Brush)FindResource(colorKey);
-        var idleBrush = (System.Windows.Media.Brush)FindResource("MuteBrush");
+        var activeBrush = (Brush)FindResource(colorKey);
+        var idleBrush = (Brush)FindResource("MuteBrush");
 
         // Bars light from the left: with Bars = 2 the first two rectangles take the level colour
         // at full opacity and the other two go muted at 0.3. The number of bars follows the
@@ -975,11 +975,11 @@ public partial class MainWindow : Window
     /// Static and shared: it reads brushes from application resources, so it serves any button, not
     /// only the mic buttons.
     /// </summary>
-    private static void SetMicHighlight(Button b, bool active)
+    private static void SetHighlight(Button b, bool active)
     {
-        b.Background = active ? (System.Windows.Media.Brush)Application.Current.FindResource("BrandGradientBrush") : (System.Windows.Media.Brush)Application.Current.FindResource("Surface2Brush");
-        b.BorderBrush = active ? Brushes.Transparent : (System.Windows.Media.Brush)Application.Current.FindResource("LineBrush");
-        b.Foreground = active ? Brushes.White : (System.Windows.Media.Brush)Application.Current.FindResource("Ink2Brush");
+        b.Background = active ? (Brush)Application.Current.FindResource("BrandGradientBrush") : (Brush)Application.Current.FindResource("Surface2Brush");
+        b.BorderBrush = active ? Brushes.Transparent : (Brush)Application.Current.FindResource("LineBrush");
+        b.Foreground = active ? Brushes.White : (Brush)Application.Current.FindResource("Ink2Brush");
     }
 
     // The deck flows in two or three columns: below ThreeColumnMinWidth the middle stack folds into the
@@ -1048,15 +1048,15 @@ public partial class MainWindow : Window
             || (engine.MicMode == MicMode.TapToTalk && engine.Ptt));
         var voice = autoTalk && engine.Meters.VoiceActive;
 
-        MicBigButton.Background = talking ? (System.Windows.Media.Brush)FindResource("BrandGradientBrush") : (System.Windows.Media.Brush)FindResource(hasMic ? "SurfaceBrush" : "Surface2Brush");
-        MicBigButton.BorderBrush = (System.Windows.Media.Brush)FindResource("LineBrush");
+        MicBigButton.Background = talking ? (Brush)FindResource("BrandGradientBrush") : (Brush)FindResource(hasMic ? "SurfaceBrush" : "Surface2Brush");
+        MicBigButton.BorderBrush = (Brush)FindResource("LineBrush");
         // Glow strength steps with activity: 0 when not talking, 0.95 while auto-talk hears a
         // voice, 0.35 while auto-talk waits, 0.7 for any other talking.
         MicBigGlow.Opacity = !talking ? 0 : voice ? 0.95 : autoTalk ? 0.35 : 0.7;
-        var iconBrush = talking ? Brushes.White : (System.Windows.Media.Brush)FindResource(hasMic ? "InkBrush" : "MuteBrush");
+        var iconBrush = talking ? Brushes.White : (Brush)FindResource(hasMic ? "InkBrush" : "MuteBrush");
         MicBigIcon.Stroke = iconBrush;
         MicBigSlash.Visibility = engine.MicMode == MicMode.Off || !hasMic ? Visibility.Visible : Visibility.Collapsed;
-        MicBigLabel.Foreground = talking ? Brushes.White : (System.Windows.Media.Brush)FindResource(hasMic ? "Ink2Brush" : "MuteBrush");
+        MicBigLabel.Foreground = talking ? Brushes.White : (Brush)FindResource(hasMic ? "Ink2Brush" : "MuteBrush");
         // The checks run in order, so a missing microphone wins over every mode and auto-talk wins
         // over plain always-on.
         MicBigLabel.Text = !hasMic ? Loc["Deck_MicBig_Off"]
@@ -1072,7 +1072,7 @@ public partial class MainWindow : Window
             : engine.MicMode == MicMode.Always ? Loc["Deck_MicHint_Always"]
             : engine.MicMode == MicMode.Off ? Loc["Deck_MicHint_Off"]
             : engine.Ptt ? Loc["Deck_MicHint_Talking"] : _container.Settings.PttHoldMode ? Loc["Deck_MicHint_Hold"] : Loc["Deck_MicHint_Tap"];
-        MicBigButton.Cursor = hasMic ? System.Windows.Input.Cursors.Hand : System.Windows.Input.Cursors.Arrow;
+        MicBigButton.Cursor = hasMic ? Cursors.Hand : Cursors.Arrow;
 
         MicModeSubText.Text = engine.MicMode switch
         {
@@ -1198,14 +1198,14 @@ public partial class MainWindow : Window
     }
 
     // Shows the checklist when anything isn't OK. Returns false when the user cancels.
-    private bool ShowChecklistDialog(List<RadioEncoder.Core.Data.ChecklistItem> items)
+    private bool ShowChecklistDialog(List<ChecklistItem> items)
     {
         // Returns true straight away when every item is Ok, and also for an empty list, so the
         // dialog appears only when something needs attention.
-        var nothingToReport = items.TrueForAll(i => i.Status == RadioEncoder.Core.Data.ChecklistStatus.Ok);
+        var nothingToReport = items.TrueForAll(i => i.Status == ChecklistStatus.Ok);
         if (nothingToReport) return true;
 
-        var dialog = new Window { Title = "Pre-flight checklist", Width = 420, SizeToContent = SizeToContent.Height, Owner = this, WindowStartupLocation = WindowStartupLocation.CenterOwner, ResizeMode = ResizeMode.NoResize, Background = (System.Windows.Media.Brush)FindResource("CanvasBrush") };
+        var dialog = new Window { Title = "Pre-flight checklist", Width = 420, SizeToContent = SizeToContent.Height, Owner = this, WindowStartupLocation = WindowStartupLocation.CenterOwner, ResizeMode = ResizeMode.NoResize, Background = (Brush)FindResource("CanvasBrush") };
         var panel = new StackPanel { Margin = new Thickness(18) };
         foreach (var item in items)
         {
@@ -1214,13 +1214,13 @@ public partial class MainWindow : Window
             {
                 Width = 10, Height = 10, Fill = item.Status switch
                 {
-                    RadioEncoder.Core.Data.ChecklistStatus.Ok => (System.Windows.Media.Brush)FindResource("GoodBrush"),
-                    RadioEncoder.Core.Data.ChecklistStatus.Warn => (System.Windows.Media.Brush)FindResource("WarnBrush"),
-                    _ => (System.Windows.Media.Brush)FindResource("BadBrush"),
+                    ChecklistStatus.Ok => (Brush)FindResource("GoodBrush"),
+                    ChecklistStatus.Warn => (Brush)FindResource("WarnBrush"),
+                    _ => (Brush)FindResource("BadBrush"),
                 }, Margin = new Thickness(0, 4, 10, 0), VerticalAlignment = VerticalAlignment.Top,
             };
             var textStack = new StackPanel();
-            textStack.Children.Add(new TextBlock { Text = item.Label, FontWeight = FontWeights.Bold, Foreground = (System.Windows.Media.Brush)FindResource("InkBrush") });
+            textStack.Children.Add(new TextBlock { Text = item.Label, FontWeight = FontWeights.Bold, Foreground = (Brush)FindResource("InkBrush") });
             if (item.Detail != null) textStack.Children.Add(new TextBlock { Text = item.Detail, Style = (Style)FindResource("MutedText"), TextWrapping = TextWrapping.Wrap });
             var row = new DockPanel { Margin = new Thickness(0, 0, 0, 8) };
             DockPanel.SetDock(dot, Dock.Left);
@@ -1360,8 +1360,8 @@ public partial class MainWindow : Window
     /// </summary>
     private void UpdateMenuChecks(Engine engine)
     {
-        GoLiveMenuItem.Header = engine.IsOnAir ? Localization.Loc.Instance["Menu_Broadcast_EndBroadcast"] : Localization.Loc.Instance["Menu_Broadcast_GoLive"];
-        RecordMenuItem.Header = engine.Recording ? Localization.Loc.Instance["Menu_Broadcast_StopRecording"] : Localization.Loc.Instance["Menu_Broadcast_StartRecording"];
+        GoLiveMenuItem.Header = engine.IsOnAir ? Loc["Menu_Broadcast_EndBroadcast"] : Loc["Menu_Broadcast_GoLive"];
+        RecordMenuItem.Header = engine.Recording ? Loc["Menu_Broadcast_StopRecording"] : Loc["Menu_Broadcast_StartRecording"];
         MicAlwaysOnMenuItem.IsChecked = engine.MicMode == MicMode.Always;
         MicTapToTalkMenuItem.IsChecked = engine.MicMode == MicMode.TapToTalk;
         MicOffMenuItem.IsChecked = engine.MicMode == MicMode.Off;

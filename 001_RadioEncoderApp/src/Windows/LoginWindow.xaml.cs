@@ -25,7 +25,7 @@ public partial class LoginWindow : Window
     {
         _container = container;
         InitializeComponent();
-        ServerBox.Text = "https://panel.example";
+        ServerBox.Text = PanelApi.DefaultBaseUrl;
     }
 
     private void ToggleServer_Click(object sender, RoutedEventArgs e)
@@ -58,7 +58,7 @@ public partial class LoginWindow : Window
         if (window.ShowDialog() == true) Close();
     }
 
-    private async System.Threading.Tasks.Task SubmitAsync()
+    private async Task SubmitAsync()
     {
         if (_busy) return;
         var identifier = LoginBox.Text.Trim();

@@ -64,7 +64,7 @@ public partial class RecordingsWindow : Window
         Refresh();
     }
 
-    private void Uploader_Changed(System.Object sender, System.ComponentModel.PropertyChangedEventArgs e)
+    private void Uploader_Changed(object sender, System.ComponentModel.PropertyChangedEventArgs e)
     {
         // Other property changes are ignored. Dispatcher.Invoke runs the repaint on this window's
         // thread and waits for it, whichever thread raises the event.
@@ -72,9 +72,9 @@ public partial class RecordingsWindow : Window
         Dispatcher.Invoke(RefreshRowStatuses);
     }
 
-    private void Refresh_Click(System.Object sender, RoutedEventArgs e) => Refresh();
+    private void Refresh_Click(object sender, RoutedEventArgs e) => Refresh();
 
-    private void OpenFolder_Click(System.Object sender, RoutedEventArgs e)
+    private void OpenFolder_Click(object sender, RoutedEventArgs e)
     {
         var folder = Engine.RecordingsDir();
         // Creating the folder first means explorer always gets an existing path, even before the
@@ -111,12 +111,12 @@ public partial class RecordingsWindow : Window
         EmptyPanel.Visibility = Visibility.Collapsed;
         ListScroller.Visibility = Visibility.Visible;
 
-        var canSend = CanUploadToAnyStation();
+        var targets = UploadTargets();
         // Signed out shows the anonymous note. Signed in with at least one eligible station shows
         // the can-upload note; otherwise the cannot-upload note.
         InfoText.Text = !_container.Session.SignedIn
             ? Loc.Instance["Rec_InfoAnonymous"]
-            : canSend.Count > 0
+            : targets.Count > 0
                 ? Loc.Instance["Rec_InfoCanUpload"]
                 : Loc.Instance["Rec_InfoCannotUpload"];
 
@@ -138,7 +138,7 @@ public partial class RecordingsWindow : Window
         RefreshRowStatuses();
     }
 
-    private List<Station> CanUploadToAnyStation()
+    private List<Station> UploadTargets()
     {
         if (!_container.Session.SignedIn) return new List<Station>();
         // A station is eligible only when it allows recording uploads and is not Manual; signed
@@ -150,27 +150,27 @@ public partial class RecordingsWindow : Window
     {
         var path = file.FullName;
 
-        var play = new Button { Content = Loc.Instance["Rec_Play"], Style = (System.Windows.Style)FindResource("SecondaryButton"), Padding = new Thickness(10, 4, 10, 4), Margin = new Thickness(0, 0, 8, 0) };
+        var play = new Button { Content = Loc.Instance["Rec_Play"], Style = (Style)FindResource("SecondaryButton"), Padding = new Thickness(10, 4, 10, 4), Margin = new Thickness(0, 0, 8, 0) };
         play.Click += (_, _) => TogglePreview(path, play);
         _playButtons[path] = play;
 
         // The upload button gets no content here; RefreshRowStatuses sets its text and enabled
         // state.
-        var upload = new Button { Style = (System.Windows.Style)FindResource("BrandButton"), Padding = new Thickness(10, 4, 10, 4), Margin = new Thickness(0, 0, 8, 0) };
+        var upload = new Button { Style = (Style)FindResource("BrandButton"), Padding = new Thickness(10, 4, 10, 4), Margin = new Thickness(0, 0, 8, 0) };
         upload.Click += (_, _) => StartUpload(file);
         _uploadButtons[path] = upload;
 
-        var show = new Button { Content = Loc.Instance["Rec_ShowInFolder"], Style = (System.Windows.Style)FindResource("SecondaryButton"), Padding = new Thickness(10, 4, 10, 4), Margin = new Thickness(0, 0, 8, 0) };
+        var show = new Button { Content = Loc.Instance["Rec_ShowInFolder"], Style = (Style)FindResource("SecondaryButton"), Padding = new Thickness(10, 4, 10, 4), Margin = new Thickness(0, 0, 8, 0) };
         // The /select switch opens the containing folder with this file highlighted.
         show.Click += (_, _) => System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("explorer.exe", $"/select,\"{path}\"") { UseShellExecute = true });
 
-        var copyPath = new Button { Content = Loc.Instance["Rec_CopyPath"], Style = (System.Windows.Style)FindResource("SecondaryButton"), Padding = new Thickness(10, 4, 10, 4), Margin = new Thickness(0, 0, 8, 0) };
+        var copyPath = new Button { Content = Loc.Instance["Rec_CopyPath"], Style = (Style)FindResource("SecondaryButton"), Padding = new Thickness(10, 4, 10, 4), Margin = new Thickness(0, 0, 8, 0) };
         copyPath.Click += (_, _) => CopyPath(path, copyPath);
 
-        var saveCopy = new Button { Content = Loc.Instance["Rec_SaveCopy"], Style = (System.Windows.Style)FindResource("SecondaryButton"), Padding = new Thickness(10, 4, 10, 4), Margin = new Thickness(0, 0, 8, 0) };
+        var saveCopy = new Button { Content = Loc.Instance["Rec_SaveCopy"], Style = (Style)FindResource("SecondaryButton"), Padding = new Thickness(10, 4, 10, 4), Margin = new Thickness(0, 0, 8, 0) };
         saveCopy.Click += (_, _) => SaveCopy(file);
 
-        var delete = new Button { Content = Loc.Instance["Rec_Delete"], Style = (System.Windows.Style)FindResource("SecondaryButton"), Padding = new Thickness(10, 4, 10, 4) };
+        var delete = new Button { Content = Loc.Instance["Rec_Delete"], Style = (Style)FindResource("SecondaryButton"), Padding = new Thickness(10, 4, 10, 4) };
         delete.Click += (_, _) => Delete(file);
 
         var actions = new WrapPanel { Margin = new Thickness(0, 8, 0, 0) };
@@ -181,17 +181,17 @@ public partial class RecordingsWindow : Window
         actions.Children.Add(saveCopy);
         actions.Children.Add(delete);
 
-        var status = new TextBlock { Style = (System.Windows.Style)FindResource("MutedText"), FontSize = 12, Margin = new Thickness(0, 6, 0, 0), TextWrapping = TextWrapping.Wrap };
+        var status = new TextBlock { Style = (Style)FindResource("MutedText"), FontSize = 12, Margin = new Thickness(0, 6, 0, 0), TextWrapping = TextWrapping.Wrap };
         _statusTexts[path] = status;
 
         var stack = new StackPanel();
         stack.Children.Add(new TextBlock { Text = file.Name, FontWeight = FontWeights.SemiBold, TextTrimming = TextTrimming.CharacterEllipsis });
         // The "g" format prints the short date and short time in the current culture.
-        stack.Children.Add(new TextBlock { Style = (System.Windows.Style)FindResource("MutedText"), FontSize = 12, Margin = new Thickness(0, 2, 0, 0), Text = $"{file.LastWriteTime:g} · {FormatSize(file.Length)}" });
+        stack.Children.Add(new TextBlock { Style = (Style)FindResource("MutedText"), FontSize = 12, Margin = new Thickness(0, 2, 0, 0), Text = $"{file.LastWriteTime:g} · {FormatSize(file.Length)}" });
         stack.Children.Add(actions);
         stack.Children.Add(status);
 
-        return new Border { Style = (System.Windows.Style)FindResource("DeckCard"), Padding = new Thickness(14, 12, 14, 12), Margin = new Thickness(0, 0, 0, 10), Child = stack };
+        return new Border { Style = (Style)FindResource("DeckCard"), Padding = new Thickness(14, 12, 14, 12), Margin = new Thickness(0, 0, 0, 10), Child = stack };
     }
 
     private void RefreshRowStatuses()
@@ -222,7 +222,7 @@ public partial class RecordingsWindow : Window
             {
                 // The eligible-station list is the same for every row; it decides whether sending
                 // is possible at all.
-                var stations = CanUploadToAnyStation();
+                var stations = UploadTargets();
                 if (done is not null)
                 {
                     label.Text = string.Format(Loc.Instance["Rec_UploadedTo"], done.Destination);
@@ -259,7 +259,7 @@ public partial class RecordingsWindow : Window
             return;
         }
 
-        var stations = CanUploadToAnyStation();
+        var stations = UploadTargets();
         if (stations.Count == 0) return;
 
         // With exactly one eligible station no choice is offered. Several stations open
@@ -300,11 +300,10 @@ public partial class RecordingsWindow : Window
         Station picked = null;
         foreach (var station in stations)
         {
-            var station_ = station;
-            var b = new Button { Content = station.Name, Style = (System.Windows.Style)FindResource("SecondaryButton"), Margin = new Thickness(0, 0, 0, 8), HorizontalContentAlignment = HorizontalAlignment.Left, Padding = new Thickness(10, 6, 10, 6) };
+            var b = new Button { Content = station.Name, Style = (Style)FindResource("SecondaryButton"), Margin = new Thickness(0, 0, 0, 8), HorizontalContentAlignment = HorizontalAlignment.Left, Padding = new Thickness(10, 6, 10, 6) };
             // Setting DialogResult closes the modal dialog, so ShowDialog returns true with picked
             // set.
-            b.Click += (_, _) => { picked = station_; dlg.DialogResult = true; };
+            b.Click += (_, _) => { picked = station; dlg.DialogResult = true; };
             panel.Children.Add(b);
         }
 
