@@ -71,10 +71,9 @@ public partial class SceneLibrary : ObservableObject
             JinglesDuck = s.JinglesDuck,
         };
         // The new scene always goes last.
-        List<Scene> next = [.. Scenes, scene];
         // Re-assign so the property setter raises change notifications —
         // a bare `.Add` on the existing list wouldn't.
-        Scenes = next;
+        Scenes = [.. Scenes, scene];
         Save();
         return scene;
     }
